@@ -1,0 +1,29 @@
+using System.Windows.Media;
+
+namespace Jalvotor
+{
+    static class ColorExtensions
+    {
+        /// <summary>
+        /// This is a squared distance with no root, so compare it only with other squared values.
+        /// Hue is in degrees and the other two are in 0 to 1.
+        /// </summary>
+        public static double Distance(this Color source, Color target)
+        {
+            var s = source.ToDrawingColour();
+            var t = target.ToDrawingColour();
+
+            double r = s.GetHue() - t.GetHue();
+            double g = s.GetSaturation() - t.GetSaturation();
+            double b = s.GetBrightness() - t.GetBrightness();
+
+            return r * r + g * g + b * b;
+        }
+
+        public static System.Drawing.Color ToDrawingColour(this Color source)
+        {
+            // Alpha is dropped, so the result is always opaque.
+            return System.Drawing.Color.FromArgb(source.R, source.G, source.B);
+        }
+    }
+}
