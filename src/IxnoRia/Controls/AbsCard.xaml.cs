@@ -106,7 +106,7 @@ internal partial class AbsCard : UserControl
         UpdateAvailability();
     }
 
-    public void SetExpanded(bool expanded, bool animate)
+    public void SetExpanded(bool expanded, bool animate = true)
     {
         UpdateFrameBorder();
         // 294 is the expanded height and 80 the collapsed height given in the markup.

@@ -175,7 +175,7 @@ namespace IxnoRia.Controls
         }
 
         /// <summary>Animates the card between its two heights.</summary>
-        public void SetExpanded(bool expanded, bool animate)
+        public void SetExpanded(bool expanded, bool animate = true)
         {
             _isExpanded = expanded;
             UpdateFrameBorder();

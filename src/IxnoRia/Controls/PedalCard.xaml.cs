@@ -156,7 +156,7 @@ internal partial class PedalCard : UserControl
     private int _displayedForceDeciKg = -1;
     private int _displayedFullOutputDeciKg = -1;
 
-    public void SetExpanded(bool expanded, bool animate)
+    public void SetExpanded(bool expanded, bool animate = true)
     {
         _isExpanded = expanded;
         UpdateFrameBorder();

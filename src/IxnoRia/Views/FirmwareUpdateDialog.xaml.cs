@@ -432,7 +432,7 @@ namespace IxnoRia.Views
                 }
 
                 UpdateProgress.Value = 100;
-                StatusText.Text = App.Text(result.RequiresReconnect ? "FirmwareUpdateCompletedReconnect" : "FirmwareUpdateCompleted");
+                StatusText.Text = App.Text(result.RestartUsb ? "FirmwareUpdateCompletedReconnect" : "FirmwareUpdateCompleted");
                 StatusText.SetResourceReference(TextBlock.ForegroundProperty, "PedalGreenBrush");
                 UpdateSucceeded = true;
                 // The flash completed, so the interrupted-download offer no longer applies.
