@@ -38,7 +38,7 @@ namespace Jalvotor
 
         public static readonly DependencyProperty LowerValueProperty =
             DependencyProperty.Register("LowerValue", typeof(double), typeof(RangeSlider),
-                new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsRender));
+                new FrameworkPropertyMetadata(0.0, FrameworkPropertyMetadataOptions.AffectsRender, OnValueChanged));
         public double LowerValue
         {
             get { return (double)GetValue(LowerValueProperty); }
@@ -47,7 +47,7 @@ namespace Jalvotor
 
         public static readonly DependencyProperty HigherValueProperty =
             DependencyProperty.Register("HigherValue", typeof(double), typeof(RangeSlider),
-                new FrameworkPropertyMetadata(100.0, FrameworkPropertyMetadataOptions.AffectsRender));
+                new FrameworkPropertyMetadata(100.0, FrameworkPropertyMetadataOptions.AffectsRender, OnValueChanged));
         public double HigherValue
         {
             get { return (double)GetValue(HigherValueProperty); }
@@ -61,6 +61,22 @@ namespace Jalvotor
         {
             get { return (Brush)GetValue(RangeBackgroundProperty); }
             set { SetValue(RangeBackgroundProperty, value); }
+        }
+
+        /// <summary>
+        /// Raised on every change of LowerValue or HigherValue, whether dragged or set in code.
+        /// </summary>
+        public static readonly RoutedEvent ValueChangedEvent =
+            EventManager.RegisterRoutedEvent("ValueChanged", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(RangeSlider));
+        public event RoutedEventHandler ValueChanged
+        {
+            add { AddHandler(ValueChangedEvent, value); }
+            remove { RemoveHandler(ValueChangedEvent, value); }
+        }
+
+        static void OnValueChanged(DependencyObject source, DependencyPropertyChangedEventArgs e)
+        {
+            ((RangeSlider)source).RaiseEvent(new RoutedEventArgs(ValueChangedEvent));
         }
 
         /// <summary>
