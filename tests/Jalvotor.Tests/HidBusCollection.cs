@@ -1,0 +1,1 @@
+namespace IxnoRia.Tests { [Xunit.CollectionDefinition("HID bus", DisableParallelization = true)] public sealed class HidBusCollection { } }
