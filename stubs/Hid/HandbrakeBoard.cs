@@ -15,6 +15,7 @@ namespace Stubs.Hid
         private readonly bool _legacy;
         private readonly byte _model;
         private readonly int _legacyFirmware;
+        private readonly TiBslBoard _bootloader;
         private byte _startDeadZone;
         private byte _endDeadZone;
         private byte _filter;
@@ -28,14 +29,12 @@ namespace Stubs.Hid
             _legacy = legacy;
             _model = model;
             _legacyFirmware = legacyFirmware;
-            Bootloader = new TiBslBoard(this);
+            _bootloader = new TiBslBoard(this);
             ResetSettings();
         }
 
         /// <summary>The lever position: 0..65535 on the modern protocol, 0..32767 on the legacy one.</summary>
         public ushort Position { get; set; }
-
-        public TiBslBoard Bootloader { get; private set; }
 
         private void ResetSettings()
         {
@@ -114,7 +113,7 @@ namespace Stubs.Hid
             else if (command == 0x24)
                 ResetSettings();
             else if (command == 0x25)
-                Bootloader.Enter();
+                _bootloader.Enter();
             else if (command == 0x43)
                 _startDeadZone = Math.Min(value, (byte)95);
             else if (command == 0x44)
