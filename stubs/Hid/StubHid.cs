@@ -125,7 +125,7 @@ namespace Stubs.Hid
         {
             lock (Lock)
             {
-                foreach (StubHidStream stream in _streams) stream.Closed = true;
+                foreach (StubHidStream stream in _streams) stream.Ended = true;
                 _streams.Clear();
                 Monitor.PulseAll(Lock);
             }
@@ -140,7 +140,7 @@ namespace Stubs.Hid
         {
             lock (Lock)
             {
-                stream.Closed = true;
+                stream.Ended = true;
                 _streams.Remove(stream);
                 Monitor.PulseAll(Lock);
             }
@@ -153,13 +153,13 @@ namespace Stubs.Hid
             {
                 while (true)
                 {
-                    if (stream.Closed) throw new IOException("The device is gone.");
+                    if (stream.Ended) throw new IOException("The device is gone.");
                     if (_queued.Count > 0) return _queued.Dequeue();
                     byte[] streamed = NextStreamedReport();
                     if (streamed != null)
                     {
                         Monitor.Wait(Lock, 1);
-                        if (stream.Closed) throw new IOException("The device is gone.");
+                        if (stream.Ended) throw new IOException("The device is gone.");
                         return Fit(streamed);
                     }
                     TimeSpan left = deadline - DateTime.UtcNow;
@@ -173,7 +173,7 @@ namespace Stubs.Hid
         {
             lock (Lock)
             {
-                if (stream.Closed) throw new IOException("The device is gone.");
+                if (stream.Ended) throw new IOException("The device is gone.");
                 OnOutputReport(report);
             }
         }
@@ -250,7 +250,7 @@ namespace Stubs.Hid
             ReadTimeout = 3000;
         }
 
-        internal bool Closed { get; set; }
+        internal bool Ended { get; set; }
 
         public override int ReadTimeout { get; set; }
 
