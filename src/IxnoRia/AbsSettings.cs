@@ -20,6 +20,7 @@ namespace IxnoRia
         internal const int DefaultMinimumSpeedKmh = 10;
         internal const int MinimumFrequencyHz = 10;
         internal const int MaximumFrequencyHz = 60;
+        internal const int MaximumSpeedKmh = 400;
 
         /// <summary>
         /// Callers assign these directly and only Load clamps, so an out-of-range value set in code
@@ -68,7 +69,7 @@ namespace IxnoRia
                     else if (key == "FrequencyHz" && TryReadInteger(value, out parsed)) settings.FrequencyHz = Clamp(parsed, MinimumFrequencyHz, MaximumFrequencyHz);
                     else if (key == "FrequencyVarianceHz" && TryReadInteger(value, out parsed)) settings.FrequencyVarianceHz = Clamp(parsed, 0, DefaultIntensityPercent);
                     else if (key == "MinimumBrakePercent" && TryReadInteger(value, out parsed)) settings.MinimumBrakePercent = Clamp(parsed, 0, DefaultIntensityPercent);
-                    else if (key == "MinimumSpeedKmh" && TryReadInteger(value, out parsed)) settings.MinimumSpeedKmh = Clamp(parsed, 0, 400);
+                    else if (key == "MinimumSpeedKmh" && TryReadInteger(value, out parsed)) settings.MinimumSpeedKmh = Clamp(parsed, 0, MaximumSpeedKmh);
                 }
             }
             catch (IOException) { }

@@ -77,6 +77,11 @@ internal partial class AbsCard : UserControl
     public AbsCard()
     {
         InitializeComponent();
+        // The spinners keep to the ranges AbsSettings loads with, so no frequency outside them
+        // can reach the board.
+        FrequencySpinner.Minimum = AbsSettings.MinimumFrequencyHz;
+        FrequencySpinner.Maximum = AbsSettings.MaximumFrequencyHz;
+        MinimumSpeedSpinner.Maximum = AbsSettings.MaximumSpeedKmh;
         IntensitySlider.ValueChanged += SettingsChanged;
         FrequencySpinner.ValueChanged += FrequencyChanged;
         VarianceSpinner.ValueChanged += SettingsChanged;

@@ -1927,10 +1927,12 @@ namespace IxnoRia.Views
                 }
                 HandbrakeCard.RefreshTheme();
                 AbsCard.RefreshTheme();
-                // Only these four buttons hold icons; the handbrake, ABSLink and bootloader
-                // buttons have none to redraw.
+                // The icons read IconBrush only when they render, so each is redrawn.
                 ChronoIcon.InvalidateVisual();
                 M2Icon.InvalidateVisual();
+                HandbrakeIcon.InvalidateVisual();
+                AbsLinkIcon.InvalidateVisual();
+                BootloaderIcon.InvalidateVisual();
                 TelemetryIcon.InvalidateVisual();
                 SettingsIcon.InvalidateVisual();
             }
