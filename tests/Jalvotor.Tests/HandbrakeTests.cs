@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.Threading;
 using IxnoRia.Device;
 using Stubs.Hid;
 using Xunit;
@@ -22,7 +20,7 @@ namespace IxnoRia.Tests
             {
                 Assert.True(device != null, status);
                 Assert.True(device.UsesModernProtocol);
-                Assert.True(Eventually(() => device.GetAxisValue(1) == 40000));
+                ChronoTests.WaitUntil(() => device.GetAxisValue(1) == 40000);
                 byte start, end, c1, c2, c3, c4, filter;
                 Assert.True(device.TryGetSettings(1, out start, out end, out c1, out c2, out c3, out c4, out filter));
                 Assert.Equal(new byte[] { 0, 0, 1 }, new[] { start, end, filter });
@@ -34,8 +32,8 @@ namespace IxnoRia.Tests
                 Assert.True(device.SendAxisCommand(1, 34, 10));
                 Assert.True(device.SendAxisCommand(1, 35, 20));
                 Assert.True(device.SendAxisCommand(1, 4, 15));
-                Assert.True(Eventually(() => device.TryGetLedSettings(out enabled, out brightness, out red, out green, out blue) && red == 10 && green == 20));
-                Assert.True(Eventually(() => device.TryGetSettings(1, out start, out end, out c1, out c2, out c3, out c4, out filter) && end == 15));
+                ChronoTests.WaitUntil(() => device.TryGetLedSettings(out enabled, out brightness, out red, out green, out blue) && red == 10 && green == 20);
+                ChronoTests.WaitUntil(() => device.TryGetSettings(1, out start, out end, out c1, out c2, out c3, out c4, out filter) && end == 15);
             }
         }
 
@@ -53,7 +51,7 @@ namespace IxnoRia.Tests
             {
                 Assert.True(device != null, status);
                 Assert.False(device.UsesModernProtocol);
-                Assert.True(Eventually(() => device.GetAxisValue(1) == 65535));
+                ChronoTests.WaitUntil(() => device.GetAxisValue(1) == 65535);
                 Assert.True(device.TryGetSettings(1, out start, out end, out c1, out c2, out c3, out c4, out filter));
                 Assert.Equal(new byte[] { 0, 0, 1 }, new[] { start, end, filter });
                 Assert.True(device.TryGetLedSettings(out enabled, out brightness, out red, out green, out blue));
@@ -102,17 +100,6 @@ namespace IxnoRia.Tests
                 string status;
                 Assert.Null(HandbrakeDevice.TryOpen(out status));
             }
-        }
-
-        private static bool Eventually(Func<bool> condition)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (clock.ElapsedMilliseconds > 2000) return false;
-                Thread.Sleep(5);
-            }
-            return true;
         }
     }
 }

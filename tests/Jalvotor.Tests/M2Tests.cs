@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Threading;
 using IxnoRia.Device;
 using Stubs.Hid;
@@ -22,7 +21,7 @@ namespace IxnoRia.Tests
             {
                 Assert.True(device != null, status);
                 Assert.True(device.UsesModernProtocol);
-                Assert.True(Eventually(() => device.GetAxisValue(1) == 30000));
+                ChronoTests.WaitUntil(() => device.GetAxisValue(1) == 30000);
                 string version;
                 Assert.True(device.TryGetFirmwareVersion(out version));
                 Assert.Equal("1.4.2.07", version);
@@ -33,7 +32,7 @@ namespace IxnoRia.Tests
 
                 Assert.True(device.SendAxisCommand(2, 3, 10));
                 Assert.True(device.SendAxisCommand(2, 17, 55));
-                Assert.True(Eventually(() => device.TryGetSettings(2, out start, out end, out c1, out c2, out c3, out c4, out filter) && start == 10 && c2 == 55));
+                ChronoTests.WaitUntil(() => device.TryGetSettings(2, out start, out end, out c1, out c2, out c3, out c4, out filter) && start == 10 && c2 == 55);
             }
         }
 
@@ -50,7 +49,7 @@ namespace IxnoRia.Tests
             {
                 Assert.True(device != null, status);
                 Assert.False(device.UsesModernProtocol);
-                Assert.True(Eventually(() => device.GetAxisValue(1) == 65535));
+                ChronoTests.WaitUntil(() => device.GetAxisValue(1) == 65535);
                 byte start, end, c1, c2, c3, c4, filter;
                 Assert.True(device.TryGetSettings(0, out start, out end, out c1, out c2, out c3, out c4, out filter));
                 Assert.Equal(new byte[] { 0, 0, 20, 40, 60, 80, 1 }, new[] { start, end, c1, c2, c3, c4, filter });
@@ -64,7 +63,7 @@ namespace IxnoRia.Tests
                 Assert.Equal(curveInput, device.GetCurveInput(0));
 
                 Assert.True(device.SendAxisCommand(0, 6, 0));
-                Assert.True(Eventually(() => device.GetCurveInput(0) < curveInput - 1000));
+                ChronoTests.WaitUntil(() => device.GetCurveInput(0) < curveInput - 1000);
                 Assert.True(device.TryGetSettings(0, out start, out end, out c1, out c2, out c3, out c4, out filter));
                 Assert.Equal(10, start);
             }
@@ -81,17 +80,6 @@ namespace IxnoRia.Tests
                 string status;
                 Assert.Null(M2PedalsDevice.TryOpen(out status));
             }
-        }
-
-        private static bool Eventually(Func<bool> condition)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (clock.ElapsedMilliseconds > 2000) return false;
-                Thread.Sleep(5);
-            }
-            return true;
         }
     }
 }
