@@ -8,8 +8,11 @@
  * speed at or above AbsSettings' minimums). Only a change of that decision is posted to the
  * dispatcher, which sends the commands on the UI thread, so no reader waits on a board write:
  * turning on sends frequency, variance and intensity from AbsSettings and then active 1, turning
- * off sends active 0. ResetOutput turns output off and forgets the decision, so the next reader
- * update decides again and a newly chosen board receives the full sequence.
+ * off sends active 0. While output is on, active 1 is sent again every 100 ms (the interval of the
+ * ABS card's test), because the board stops vibrating when it is not renewed; a failed re-send
+ * stops the re-sending and leaves output off, as a failed turn-on does. ResetOutput turns output
+ * off and forgets the decision, so the next reader update decides again and a newly chosen board
+ * receives the full sequence.
  */
 using System;
 using System.Diagnostics;
@@ -21,6 +24,7 @@ namespace IxnoRia
     internal sealed class WpfSimulatorTelemetryController : IDisposable
     {
         private const int WatchIntervalMilliseconds = 1000;
+        private const int KeepAliveMilliseconds = 100;
 
         private readonly Dispatcher _dispatcher;
         private readonly Func<byte, byte, bool> _sendAbsCommand;
@@ -38,6 +42,7 @@ namespace IxnoRia
         /// </summary>
         private readonly object _watchSync = new object();
 
+        private readonly DispatcherTimer _keepAliveTimer;
         private Timer _watchTimer;
         private bool _disposed;
         private ISimTelemetryReader _activeReader;
@@ -59,6 +64,8 @@ namespace IxnoRia
             _sendAbsCommand = sendAbsCommand;
             _settings = settings;
             _readers = readers;
+            _keepAliveTimer = new DispatcherTimer(DispatcherPriority.Normal, dispatcher) { Interval = TimeSpan.FromMilliseconds(KeepAliveMilliseconds) };
+            _keepAliveTimer.Tick += KeepAliveTick;
 
             foreach (ISimTelemetryReader reader in _readers)
             {
@@ -77,7 +84,8 @@ namespace IxnoRia
         /// </summary>
         public event Action<long, bool> AbsStateChanged;
         /// <summary>
-        /// Raised on the UI thread after the commands that turn output on or off were sent.
+        /// Raised on the UI thread after the commands that turn output on or off were sent, and
+        /// with false when a re-send of active 1 fails.
         /// </summary>
         public event Action<bool> OutputStateChanged;
 
@@ -347,7 +355,24 @@ namespace IxnoRia
                 _sendAbsCommand(AbsProtocol.Active, 0);
             }
 
+            OutputChanged(active);
+        }
+
+        /// <summary>
+        /// UI thread only. Renews active 1 while output is on; a failed send turns output off.
+        /// </summary>
+        private void KeepAliveTick(object sender, EventArgs e)
+        {
+            if (_outputActive && !_sendAbsCommand(AbsProtocol.Active, 1))
+            {
+                OutputChanged(false);
+            }
+        }
+
+        private void OutputChanged(bool active)
+        {
             _outputActive = active;
+            _keepAliveTimer.IsEnabled = active;
 
             Action<bool> handler = OutputStateChanged;
             if (handler != null)
