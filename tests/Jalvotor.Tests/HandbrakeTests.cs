@@ -57,6 +57,7 @@ namespace IxnoRia.Tests
                 Assert.True(device.TryGetLedSettings(out enabled, out brightness, out red, out green, out blue));
                 Assert.True(enabled);
                 Assert.Equal(255, red);
+                Assert.Equal(50, brightness);
 
                 Assert.True(device.SendAxisCommand(1, 3, 10));
                 Assert.True(device.SendAxisCommand(1, 34, 0));

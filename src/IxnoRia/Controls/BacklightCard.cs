@@ -257,6 +257,9 @@ namespace IxnoRia.Controls
             }
 
             Color color = Palette[index];
+            // The next device report redraws the LED controls, so a colour that failed to send
+            // does not stay marked.
+            _displayedLed = -1;
             // || stops at the first false, so a failed red send skips green, blue and the commit.
             if (!Send(CommandSetLedRed, color.R) ||
                 !Send(CommandSetLedGreen, color.G) ||

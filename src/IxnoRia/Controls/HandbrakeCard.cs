@@ -420,6 +420,9 @@ namespace IxnoRia.Controls
                 return;
 
             Color color = Palette[index];
+            // The next device report redraws the LED controls, so a colour that failed to send
+            // does not stay marked.
+            _displayedLed = -1;
 
             // R, G and B are sent in order and stop at the first one that fails; a save is sent
             // only if all three succeed.

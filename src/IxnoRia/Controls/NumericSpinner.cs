@@ -28,10 +28,13 @@ namespace IxnoRia.Controls
             DependencyProperty.Register("Value", typeof(int), typeof(NumericSpinner),
                 new FrameworkPropertyMetadata(0, OnValueChanged, CoerceValue));
 
+        /// <summary>
+        /// A change of either limit coerces Value again, so it stays within the new range.
+        /// </summary>
         public static readonly DependencyProperty MinimumProperty =
-            DependencyProperty.Register("Minimum", typeof(int), typeof(NumericSpinner), new PropertyMetadata(0));
+            DependencyProperty.Register("Minimum", typeof(int), typeof(NumericSpinner), new PropertyMetadata(0, OnRangeChanged));
         public static readonly DependencyProperty MaximumProperty =
-            DependencyProperty.Register("Maximum", typeof(int), typeof(NumericSpinner), new PropertyMetadata(100));
+            DependencyProperty.Register("Maximum", typeof(int), typeof(NumericSpinner), new PropertyMetadata(100, OnRangeChanged));
 
         private readonly TextBox _text;
         /// <summary>
@@ -170,6 +173,11 @@ namespace IxnoRia.Controls
             // Clamps into range: with 0 and 100, 150 becomes 100 and -5 becomes 0; if Minimum is
             // above Maximum, Minimum wins.
             return Math.Max(spinner.Minimum, Math.Min(spinner.Maximum, (int)value));
+        }
+
+        private static void OnRangeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            d.CoerceValue(ValueProperty);
         }
 
         private static void OnValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

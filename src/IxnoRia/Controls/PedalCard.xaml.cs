@@ -166,9 +166,11 @@ internal partial class PedalCard : UserControl
         var arrowAngle = expanded ? 180d : 0d;
         if (!animate)
         {
-            // A running height animation would override the local Height, so it is removed before
-            // the value is assigned.
+            // Running or held animations would override the local values, so they are removed
+            // before the values are assigned.
             BeginAnimation(HeightProperty, null);
+            ExpandedContent.BeginAnimation(OpacityProperty, null);
+            ArrowRotation.BeginAnimation(RotateTransform.AngleProperty, null);
             Height = target;
             ExpandedContent.Opacity = contentOpacity;
             ArrowRotation.Angle = arrowAngle;

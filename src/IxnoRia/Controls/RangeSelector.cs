@@ -33,9 +33,12 @@ internal sealed class RangeSelector : FrameworkElement
             new FrameworkPropertyMetadata(100, FrameworkPropertyMetadataOptions.AffectsRender,
                 OnValueChanged, CoerceUpper));
 
+    /// <summary>
+    /// A change of the gap coerces both values again, so they stay at least MinimumGap apart.
+    /// </summary>
     public static readonly DependencyProperty MinimumGapProperty =
         DependencyProperty.Register(nameof(MinimumGap), typeof(int), typeof(RangeSelector),
-            new FrameworkPropertyMetadata(10, FrameworkPropertyMetadataOptions.AffectsRender));
+            new FrameworkPropertyMetadata(10, FrameworkPropertyMetadataOptions.AffectsRender, OnMinimumGapChanged));
 
     /// <summary>
     /// Holds 0 while idle, 1 for the lower handle and 2 for the upper handle; every mouse handler
@@ -159,6 +162,19 @@ internal sealed class RangeSelector : FrameworkElement
         Cursor = HitTestHandle(e.GetPosition(this)) != 0 ? Cursors.SizeWE : Cursors.Arrow;
     }
 
+    /// <summary>
+    /// Capture taken away mid-drag, for example by switching windows, ends the drag as a release
+    /// would. A mouse up clears the handle before it releases capture, so it completes only once.
+    /// </summary>
+    protected override void OnLostMouseCapture(MouseEventArgs e)
+    {
+        base.OnLostMouseCapture(e);
+        if (_draggedHandle == 0) return;
+        _draggedHandle = 0;
+        _dragAnchorOffsetX = 0;
+        DragCompleted?.Invoke(this, EventArgs.Empty);
+    }
+
     protected override void OnMouseLeave(MouseEventArgs e)
     {
         base.OnMouseLeave(e);
@@ -263,5 +279,11 @@ internal sealed class RangeSelector : FrameworkElement
     {
         var control = (RangeSelector)d;
         control.ValuesChanged?.Invoke(control, EventArgs.Empty);
+    }
+
+    private static void OnMinimumGapChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+    {
+        d.CoerceValue(LowerValueProperty);
+        d.CoerceValue(UpperValueProperty);
     }
 }

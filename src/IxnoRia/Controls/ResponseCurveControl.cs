@@ -226,6 +226,18 @@ internal sealed class ResponseCurveControl : FrameworkElement
         DragCompleted?.Invoke(this, EventArgs.Empty);
     }
 
+    /// <summary>
+    /// Capture taken away mid-drag, for example by switching windows, ends the drag as a release
+    /// would. A mouse up clears the point before it releases capture, so it completes only once.
+    /// </summary>
+    protected override void OnLostMouseCapture(MouseEventArgs e)
+    {
+        base.OnLostMouseCapture(e);
+        if (_draggedPoint < 0) return;
+        _draggedPoint = -1;
+        DragCompleted?.Invoke(this, EventArgs.Empty);
+    }
+
     private int HitTestPoint(Point position)
     {
         var width = Math.Max(1, ActualWidth - 1);

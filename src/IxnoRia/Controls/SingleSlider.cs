@@ -19,16 +19,19 @@ internal sealed class SingleSlider : FrameworkElement
             new FrameworkPropertyMetadata(0, FrameworkPropertyMetadataOptions.AffectsRender,
                 OnValueChanged, CoerceValue));
 
+    /// <summary>
+    /// A change of either limit coerces Value again, so it stays within the new range.
+    /// </summary>
     public static readonly DependencyProperty MinimumProperty =
         DependencyProperty.Register(nameof(Minimum), typeof(int), typeof(SingleSlider),
-            new FrameworkPropertyMetadata(0, FrameworkPropertyMetadataOptions.AffectsRender));
+            new FrameworkPropertyMetadata(0, FrameworkPropertyMetadataOptions.AffectsRender, OnRangeChanged));
 
     public static readonly DependencyProperty MaximumProperty =
         DependencyProperty.Register(nameof(Maximum), typeof(int), typeof(SingleSlider),
-            new FrameworkPropertyMetadata(100, FrameworkPropertyMetadataOptions.AffectsRender));
+            new FrameworkPropertyMetadata(100, FrameworkPropertyMetadataOptions.AffectsRender, OnRangeChanged));
 
     /// <summary>
-    /// True from a left press until the next mouse up. It decides whether moves set Value and
+    /// True from a left press until the next mouse up or the loss of capture. It decides whether moves set Value and
     /// whether release raises DragCompleted.
     /// </summary>
     private bool _dragging;
@@ -121,6 +124,18 @@ internal sealed class SingleSlider : FrameworkElement
         DragCompleted?.Invoke(this, EventArgs.Empty);
     }
 
+    /// <summary>
+    /// Capture taken away mid-drag, for example by switching windows, ends the drag as a release
+    /// would. A mouse up clears _dragging before it releases capture, so it completes only once.
+    /// </summary>
+    protected override void OnLostMouseCapture(MouseEventArgs e)
+    {
+        base.OnLostMouseCapture(e);
+        if (!_dragging) return;
+        _dragging = false;
+        DragCompleted?.Invoke(this, EventArgs.Empty);
+    }
+
     protected override void OnMouseLeave(MouseEventArgs e)
     {
         base.OnMouseLeave(e);
@@ -178,6 +193,9 @@ internal sealed class SingleSlider : FrameworkElement
         var control = (SingleSlider)d;
         return Math.Max(control.Minimum, Math.Min(control.Maximum, (int)value));
     }
+
+    private static void OnRangeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) =>
+        d.CoerceValue(ValueProperty);
 
     private static void OnValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {

@@ -384,11 +384,12 @@ namespace IxnoRia.Device
                 {
                     return _connection.ReadStream.Read(buffer, 0, buffer.Length);
                 }
-                catch (System.IO.IOException)
+                catch (System.IO.IOException error)
                 {
-                    // Once a timeout disposes the handle, the blocked Read may throw one of these.
-                    // Returning 0 lets the abandoned task finish without a fault, and the caller
-                    // treats 0 as no answer.
+                    // A device error, or a blocked Read after a timeout disposed the handle. The
+                    // text is kept for the updater's log; returning 0 lets the task finish without
+                    // a fault, and the caller treats 0 as no answer.
+                    LastTransportError = error.Message;
                     return 0;
                 }
                 catch (ObjectDisposedException)

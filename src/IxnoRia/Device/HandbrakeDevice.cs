@@ -776,7 +776,6 @@ namespace IxnoRia.Device
             // change the stored settings.
             byte[] copy = new byte[SettingsReportLength];
             Buffer.BlockCopy(report, 0, copy, 0, copy.Length);
-            copy[LedBrightnessOffset] = (byte)Math.Min(MaximumBrightness, copy[LedBrightnessOffset] + 1);
             // Bytes 62–63 little-endian; FormatVersion returns null for 0, which makes
             // TryGetFirmwareVersion return false.
             int firmwareNumber = ReadUInt16(copy, VersionOffset);

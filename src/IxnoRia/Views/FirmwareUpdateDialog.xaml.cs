@@ -458,8 +458,12 @@ namespace IxnoRia.Views
             catch (Exception exception)
             {
                 // The local selection is kept and the buttons are enabled again so the user can
-                // retry. The direct Foreground assignment is replaced by the next
+                // retry. The jumper hint gives way to the status text, so a retry starts with
+                // Close locked. The direct Foreground assignment is replaced by the next
                 // SetResourceReference call.
+                _waitingForJumper = false;
+                BootloaderHintPanel.Visibility = Visibility.Collapsed;
+                StatusText.Visibility = Visibility.Visible;
                 StatusText.Text = App.Text("FirmwareUpdateFailed") + Environment.NewLine + exception.Message;
                 StatusText.Foreground = System.Windows.Media.Brushes.IndianRed;
                 InstallButton.IsEnabled = true;
@@ -551,11 +555,16 @@ namespace IxnoRia.Views
         }
 
         /// <summary>
-        /// Runs on every close path, including the title bar, so a pending bootloader wait always
-        /// ends.
+        /// Runs on every close path, including the title bar. Like Close, it is refused while a
+        /// flash runs unless the jumper hint is shown; otherwise a pending bootloader wait ends.
         /// </summary>
         protected override void OnClosing(CancelEventArgs e)
         {
+            if (_busy && !_waitingForJumper)
+            {
+                e.Cancel = true;
+                return;
+            }
             if (_bootloaderWait != null)
             {
                 _bootloaderWait.Cancel();

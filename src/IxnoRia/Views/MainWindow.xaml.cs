@@ -2050,9 +2050,11 @@ namespace IxnoRia.Views
                 return;
             }
 
+            IJalvotorPedalsDevice checkedDevice = _device;
             FirmwareUpdateCheckResult check = await EnsureFirmwareUpdateCheckAsync(currentVersion);
-            // Null means the board type has no firmware check.
-            if (check == null)
+            // Null means the board type has no firmware check. A board switch or disconnect while
+            // the check ran drops its result, so it is never paired with another board.
+            if (check == null || !ReferenceEquals(checkedDevice, _device) || !_device.IsConnected)
             {
                 return;
             }
