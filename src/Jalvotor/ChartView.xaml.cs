@@ -201,7 +201,12 @@ namespace Jalvotor
         /// </summary>
         private void OnTimerElapsed(object state)
         {
-            Update();
+            // The points change under the model's lock, which rendering also takes, so a redraw
+            // or an overlapping tick never meets a list mid-change.
+            lock (MyModel.SyncRoot)
+            {
+                Update();
+            }
             MyModel.InvalidatePlot(true);
         }
 

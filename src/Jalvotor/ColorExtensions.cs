@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Media;
 
 namespace Jalvotor
@@ -13,7 +14,10 @@ namespace Jalvotor
             var s = source.ToDrawingColour();
             var t = target.ToDrawingColour();
 
-            double r = s.GetHue() - t.GetHue();
+            // Hue is an angle, so its difference is taken the short way round: 355 and 5 are 10
+            // apart.
+            double r = Math.Abs(s.GetHue() - t.GetHue());
+            r = Math.Min(r, 360 - r);
             double g = s.GetSaturation() - t.GetSaturation();
             double b = s.GetBrightness() - t.GetBrightness();
 

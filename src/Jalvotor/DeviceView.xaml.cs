@@ -42,8 +42,8 @@ namespace Jalvotor
         double _rightTumbPos = _max;
         double _loadKoeff = 1;
         static double _calibrValue;
-        static double _axleValue;
-        static double _lineriatyValue;
+        double _axleValue;
+        double _lineriatyValue;
         byte[] _linearityArray = new byte[4];
         bool _viewLoaded = false;
         bool _debugSpKey = false;

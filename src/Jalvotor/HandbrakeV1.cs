@@ -223,11 +223,12 @@ namespace Jalvotor
                 // Every outgoing command uses report ID 2, whatever the code.
                 this.hidReport.ReportId = WriteDataReportId;
 
-                // The command code is stored in the shared protocolData, so it stays there until
-                // the next incoming block replaces it.
+                // The command code goes out through the shared protocolData and is cleared once
+                // the report is built, so CheakCodes acts only on codes the device sent.
                 this.protocolData.operation_code = c;
 
                 this.hidReport = (HidReport)this.UpdateProtocolData(this.protocolData, this.hidReport);
+                this.protocolData.operation_code = default;
 
             }
             if (this.hidDevice != null)

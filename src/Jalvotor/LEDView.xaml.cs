@@ -98,7 +98,8 @@ namespace Jalvotor
 
     #region Private Members
 
-    private byte _brightness = 50;
+    // Starts at the range minimum, the lowest value the slider can show.
+    private byte _brightness = (byte)_min;
     private static double _min = 60;
     private static double _max = 255;
     private double _rangeMinimum = _min;
@@ -212,12 +213,17 @@ namespace Jalvotor
 
     private void WaveMode_Unchecked(object sender, RoutedEventArgs e)
     {
-      ColorGrid.IsEnabled = true;
+      // Disabled LEDs keep the colour controls greyed out, so they are restored only when the
+      // LEDs are on.
+      if (LED_Enable)
+      {
+        ColorGrid.IsEnabled = true;
 
-      Colorslider.Background = _defaultColorSliderBrush;
-      BrighnessSlider.RangeBackground = _defaultBrush;
+        Colorslider.Background = _defaultColorSliderBrush;
+        BrighnessSlider.RangeBackground = _defaultBrush;
 
-      ChangeTextColor(_defaultTextBrush);
+        ChangeTextColor(_defaultTextBrush);
+      }
 
       Wave_Mode = WaveModeCheckbox.IsChecked.Value;
 
@@ -243,7 +249,8 @@ namespace Jalvotor
     {
       BrighnessSlider.Minimum = _rangeMinimum;
       BrighnessSlider.Maximum = _rangeMaximum;
-      BrighnessSlider.HigherValue = _brightness;
+      // Through the property, so the percentage label starts with the slider's value.
+      CurrentBrightness = _brightness;
 
       _defaultColorSliderBrush = Colorslider.Background;
       _defaultTextBrush = LEDColorLabel.Foreground;

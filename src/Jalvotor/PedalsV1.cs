@@ -362,9 +362,10 @@
         {
             protocolData.TrPedal = (PedalData)ViewToProtocol(Throttle, protocolData.TrPedal);
             protocolData.BrPedal = (PedalData)ViewToProtocol(Brake, protocolData.BrPedal);
-            // Inverse of UpdateView: 0.5 becomes 50. The cast through int truncates, so 0.759
-            // becomes 75. Coefficients above 2.55 wrap when cast to byte.
-            protocolData.BrakeKgValue = (byte)(int)(Brake.View.LoadKgKoeff * KgValueDevider);
+            // Inverse of UpdateView: 0.5 becomes 50. The product is rounded, so 0.29, whose
+            // binary product is 28.999…, gives 29 and 0.759 gives 76. Coefficients above 2.55
+            // wrap when cast to byte.
+            protocolData.BrakeKgValue = (byte)(int)Math.Round(Brake.View.LoadKgKoeff * KgValueDevider);
             protocolData.ClPedal = (PedalData)ViewToProtocol(Clutch, protocolData.ClPedal);
 
             WriteDataToMCU(Code.SettingsChange);
@@ -383,11 +384,12 @@
                 hidReport.ReportId = WriteDataReportId;
             }
 
-            // The code is stored in protocolData and stays there until the next parse or write
-            // replaces it.
+            // The code goes out through protocolData and is cleared once the report is built, so
+            // CheakCodes acts only on codes the device sent.
             protocolData.operation_code = code;
 
             hidReport = UpdateProtocolData(protocolData, hidReport) as HidReport;
+            protocolData.operation_code = default;
 
             if (hidDevice != null)
                 hidDevice.WriteReport(hidReport);

@@ -345,9 +345,9 @@
         {
             protocolData.TrPedal = (PedalData)ViewToProtocol(Throttle, protocolData.TrPedal);
             protocolData.BrPedal = (PedalData)ViewToProtocol(Brake, protocolData.BrPedal);
-            // For example, a coefficient of 0.5 is sent as 50. Fractions below 0.01 are truncated
-            // by the int cast.
-            protocolData.BrakeKgValue = (byte)(int)(Brake.View.LoadKgKoeff * KgValueDevider);
+            // For example, a coefficient of 0.5 is sent as 50. The product is rounded to whole
+            // hundredths, so 0.29 (28.999… in binary) is sent as 29.
+            protocolData.BrakeKgValue = (byte)(int)Math.Round(Brake.View.LoadKgKoeff * KgValueDevider);
             protocolData.ClPedal = (PedalData)ViewToProtocol(Clutch, protocolData.ClPedal);
 
             WriteDataToMCU(Code.SettingsChange);
@@ -366,9 +366,12 @@
             {
                 hidReport.ReportId = WriteDataReportId;
 
+                // Cleared once the report is built, so CheakCodes acts only on codes the device
+                // sent.
                 protocolData.operation_code = code;
 
                 hidReport = UpdateProtocolData(protocolData, hidReport) as HidReport;
+                protocolData.operation_code = default;
 
                 if (hidDevice != null)
                     hidDevice.WriteReport(hidReport);

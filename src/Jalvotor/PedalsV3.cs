@@ -185,9 +185,9 @@ namespace Jalvotor
         {
             this.protocolData.TrPedal = (PedalData)this.ViewToProtocol(this.Throttle, this.protocolData.TrPedal);
             this.protocolData.BrPedal = (PedalData)this.ViewToProtocol(this.Brake, this.protocolData.BrPedal);
-            // Truncates and keeps the low byte. For example, 0.8 × 100 = 80, and 3.0 × 100 = 300
-            // is stored as 44.
-            this.protocolData.BrakeKgValue = (byte)((int)(this.Brake.View.LoadKgKoeff * this.KgValueDevider));
+            // Rounds and keeps the low byte. For example, 0.8 × 100 = 80, 0.29 × 100 = 28.999…
+            // gives 29, and 3.0 × 100 = 300 is stored as 44.
+            this.protocolData.BrakeKgValue = (byte)((int)Math.Round(this.Brake.View.LoadKgKoeff * this.KgValueDevider));
             this.protocolData.ClPedal = (PedalData)this.ViewToProtocol(this.Clutch, this.protocolData.ClPedal);
 
             this.WriteDataToMCU(Code.SettingsChange);
@@ -204,10 +204,13 @@ namespace Jalvotor
             {
                 this.hidReport.ReportId = WriteDataReportId;
 
+                // Cleared once the report is built, so CheakCodes acts only on codes the device
+                // sent.
                 this.protocolData.operation_code = c;
 
                 //Конвертим протокол в массив байтов
                 this.hidReport = (HidReport)this.UpdateProtocolData(this.protocolData, this.hidReport);
+                this.protocolData.operation_code = default;
 
                 if (this.hidDevice != null)
                 {

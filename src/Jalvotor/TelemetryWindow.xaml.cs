@@ -192,7 +192,7 @@ namespace Jalvotor
             data.chart.Axes.Add(new LinearAxis
             {
                 Position = AxisPosition.Left,
-                Minimum = _minRangeValue + 300,
+                Minimum = _minRangeValue - 300,
                 Maximum = _maxRangeValue + 500,
                 IsAxisVisible = false
             });
@@ -231,7 +231,12 @@ namespace Jalvotor
 
         private void OnTimerElapsed(object state)
         {
-            Update();
+            // The points change under the chart's lock, which rendering also takes, so a redraw
+            // or an overlapping tick never meets a list mid-change.
+            lock (data.chart.SyncRoot)
+            {
+                Update();
+            }
             // Runs on a thread-pool thread from System.Threading.Timer, not on the UI thread;
             // InvalidatePlot(true) also refreshes the data before the next render.
             data.chart.InvalidatePlot(true);

@@ -135,14 +135,16 @@ namespace Jalvotor.Device
 
         /// <summary>
         /// The argument is cast straight to BaseCode, so a boxed value of an unrelated type throws
-        /// here.
+        /// here. The report is taken once, so a ReadData on the read thread that replaces
+        /// _protocol meanwhile cannot change what is sent.
         /// </summary>
         public override void WriteData(object a)
         {
-            _protocol.ReportID = (byte)ReportID.WriteData;
-            _protocol.code = (BaseCode)a;
+            ReportBase protocol = _protocol;
+            protocol.ReportID = (byte)ReportID.WriteData;
+            protocol.code = (BaseCode)a;
             
-            _hidDevice.write((byte[])WriteConverter.GetData(_protocol));
+            _hidDevice.write((byte[])WriteConverter.GetData(protocol));
         }
 
         void pedalsWorker_DoWork(object sender, DoWorkEventArgs e)
@@ -182,7 +184,7 @@ namespace Jalvotor.Device
 
         private void OnUSBDisconnected(object sender, EventArgs e)
         {
-            // Status is not reset here, so it keeps its last value after unplugging.
+            Status = Pedals.DISCONNECTED;
             OnConnectionChanged(new EventArgs());
         }
 

@@ -509,6 +509,26 @@ namespace Jalvotor.Controls.Chart
             }
         }
 
+        /// <summary>
+        /// Capture taken away mid-drag, for example by switching windows, ends the drag as a
+        /// release would. Mouse up clears _dragging before it releases capture, so a drag ends
+        /// only once.
+        /// </summary>
+        private void Surface_LostMouseCapture(object sender, MouseEventArgs e)
+        {
+            if (!_dragging)
+            {
+                return;
+            }
+
+            _dragging = false;
+            if (HasActivePointsChangedSinceDragStart())
+            {
+                RaiseEvent(new RoutedEventArgs(CurveChangedEvent));
+            }
+            _dragIndex = -1;
+        }
+
         /// <summary>Returns true when P2..P5 differ from their drag-start values.</summary>
         private bool HasActivePointsChangedSinceDragStart()
         {
