@@ -156,7 +156,8 @@ namespace IxnoRia
         /// <summary>
         /// Exits even with close-to-tray on: the main window is told the close is real, every
         /// window is closed (the main window last, so its Cleanup releases the boards after the
-        /// telemetry window has let go of it) and the app shuts down.
+        /// telemetry window has let go of it) and the app shuts down. A window that refuses to
+        /// close, the firmware dialog during a flash, keeps the app running.
         /// </summary>
         internal void ExitApplication()
         {
@@ -168,6 +169,11 @@ namespace IxnoRia
                 {
                     window.Close();
                 }
+            }
+            if (Windows.Cast<Window>().Any(window => !ReferenceEquals(window, main) && window.IsVisible))
+            {
+                main.AllowRealClose = false;
+                return;
             }
             main.Close();
             Shutdown();

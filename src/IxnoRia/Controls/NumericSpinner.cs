@@ -29,7 +29,7 @@ namespace IxnoRia.Controls
                 new FrameworkPropertyMetadata(0, OnValueChanged, CoerceValue));
 
         /// <summary>
-        /// A change of either limit coerces Value again, so it stays within the new range.
+        /// A change of either limit clamps Value into the new range.
         /// </summary>
         public static readonly DependencyProperty MinimumProperty =
             DependencyProperty.Register("Minimum", typeof(int), typeof(NumericSpinner), new PropertyMetadata(0, OnRangeChanged));
@@ -175,9 +175,14 @@ namespace IxnoRia.Controls
             return Math.Max(spinner.Minimum, Math.Min(spinner.Maximum, (int)value));
         }
 
+        /// <summary>
+        /// The shown value is clamped and stored as it is, so a value that coercion held back
+        /// earlier, such as an up click at Maximum, does not come back when the range widens.
+        /// </summary>
         private static void OnRangeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            d.CoerceValue(ValueProperty);
+            var spinner = (NumericSpinner)d;
+            spinner.Value = Math.Max(spinner.Minimum, Math.Min(spinner.Maximum, spinner.Value));
         }
 
         private static void OnValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

@@ -450,9 +450,10 @@ namespace IxnoRia.Views
                 CloseButton.IsEnabled = true;
                 _busy = false;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (_bootloaderWait != null && _bootloaderWait.IsCancellationRequested)
             {
-                // Waiting for the bootloader was cancelled because the dialog is closing.
+                // Waiting for the bootloader was cancelled because the dialog is closing. Any
+                // other cancellation, such as a download timing out, is shown as a failure below.
                 _busy = false;
             }
             catch (Exception exception)

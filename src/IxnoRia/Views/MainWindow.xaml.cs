@@ -1820,6 +1820,7 @@ namespace IxnoRia.Views
         {
             bool absMode = _device != null && _device.IsConnected &&
                 string.Equals(_device.DeviceKey, "ABSLINK", StringComparison.Ordinal);
+            IJalvotorPedalsDevice shownDevice = _device;
             MessageDialog dialog = new MessageDialog(
                 App.Text(absMode ? "ResetAbsSettings" : "ResetCalibration"),
                 App.Text(absMode ? "ResetAbsQuestion" : "ResetQuestion"),
@@ -1851,7 +1852,7 @@ namespace IxnoRia.Views
             }
             try
             {
-                if (_device == null || !_device.IsConnected || !_device.ResetAllPedals())
+                if (_device == null || !ReferenceEquals(_device, shownDevice) || !_device.IsConnected || !_device.ResetAllPedals())
                 {
                     return;
                 }
