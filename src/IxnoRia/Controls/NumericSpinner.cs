@@ -176,13 +176,14 @@ namespace IxnoRia.Controls
         }
 
         /// <summary>
-        /// The shown value is clamped and stored as it is, so a value that coercion held back
-        /// earlier, such as an up click at Maximum, does not come back when the range widens.
+        /// The shown value is set again, so CoerceValue clamps it into the new range, and a value
+        /// that coercion held back earlier, such as an up click at Maximum, does not come back
+        /// when the range widens.
         /// </summary>
         private static void OnRangeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var spinner = (NumericSpinner)d;
-            spinner.Value = Math.Max(spinner.Minimum, Math.Min(spinner.Maximum, spinner.Value));
+            spinner.Value = spinner.Value;
         }
 
         private static void OnValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

@@ -31,8 +31,8 @@ internal sealed class SingleSlider : FrameworkElement
             new FrameworkPropertyMetadata(100, FrameworkPropertyMetadataOptions.AffectsRender, OnRangeChanged));
 
     /// <summary>
-    /// True from a left press until the next mouse up or the loss of capture. It decides whether moves set Value and
-    /// whether release raises DragCompleted.
+    /// True from a left press until the next mouse up or the loss of capture. It decides whether
+    /// moves set Value and whether release raises DragCompleted.
     /// </summary>
     private bool _dragging;
 
