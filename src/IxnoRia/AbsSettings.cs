@@ -65,10 +65,10 @@ namespace IxnoRia
 
                     // Loaded ranges: intensity, frequency variance and minimum brake 0..100,
                     // frequency 10..60 Hz, minimum speed 0..400 km/h; FrequencyHz=75 loads as 60.
-                    if (key == "IntensityPercent" && TryReadInteger(value, out parsed)) settings.IntensityPercent = Clamp(parsed, 0, DefaultIntensityPercent);
+                    if (key == "IntensityPercent" && TryReadInteger(value, out parsed)) settings.IntensityPercent = Clamp(parsed, 0, 100);
                     else if (key == "FrequencyHz" && TryReadInteger(value, out parsed)) settings.FrequencyHz = Clamp(parsed, MinimumFrequencyHz, MaximumFrequencyHz);
-                    else if (key == "FrequencyVarianceHz" && TryReadInteger(value, out parsed)) settings.FrequencyVarianceHz = Clamp(parsed, 0, DefaultIntensityPercent);
-                    else if (key == "MinimumBrakePercent" && TryReadInteger(value, out parsed)) settings.MinimumBrakePercent = Clamp(parsed, 0, DefaultIntensityPercent);
+                    else if (key == "FrequencyVarianceHz" && TryReadInteger(value, out parsed)) settings.FrequencyVarianceHz = Clamp(parsed, 0, 100);
+                    else if (key == "MinimumBrakePercent" && TryReadInteger(value, out parsed)) settings.MinimumBrakePercent = Clamp(parsed, 0, 100);
                     else if (key == "MinimumSpeedKmh" && TryReadInteger(value, out parsed)) settings.MinimumSpeedKmh = Clamp(parsed, 0, MaximumSpeedKmh);
                 }
             }

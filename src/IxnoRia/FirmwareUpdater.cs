@@ -105,7 +105,7 @@ namespace IxnoRia
         {
             image = null;
             error = null;
-            if (firmware == null || firmware.Length < 0x120
+            if (firmware == null || firmware.Length < AbsLinkFirmwareManifestOffset + AbsLinkFirmwareManifestSize
                 || firmware.Length > AbsLinkMaximumApplicationSize)
             {
                 error = "Select an ABS Link application image between 288 bytes and 47 KB.";
@@ -224,11 +224,11 @@ namespace IxnoRia
                     {
                         return new FirmwareUpdateResult(false, "ABS Link Bootloader is not ready for a new transfer. Reconnect the USB cable and try again.", AbsLinkBootloaderDetails(absLinkLoader));
                     }
-                    if (absLinkLoader.BootloaderProtocolVersion != 1
+                    if (absLinkLoader.BootloaderProtocolVersion != AbsLinkDevice.CurrentBootloaderProtocolVersion
                         || !VersionIsAtLeast(
                             absLinkLoader.BootloaderVersionMajor,
                             absLinkLoader.BootloaderVersionSerial,
-                            1, 1))
+                            AbsLinkDevice.CurrentBootloaderVersionMajor, AbsLinkDevice.CurrentBootloaderVersionSerial))
                     {
                         return new FirmwareUpdateResult(false, "The ABS Link Bootloader protocol or version is not supported. The application area was not erased.", AbsLinkBootloaderDetails(absLinkLoader));
                     }
@@ -328,7 +328,7 @@ namespace IxnoRia
                     return stabilityFailure;
                 }
 
-                try { application.SendCommand(0x2C, 0); }
+                try { application.SendCommand(AbsLinkDevice.CommandConfirmUpdate, 0); }
                 catch (IOException ex) { return new FirmwareUpdateResult(false, "The trial ABS Link firmware could not be confirmed.", ex.Message); }
                 catch (ObjectDisposedException ex) { return new FirmwareUpdateResult(false, "The trial ABS Link firmware disconnected before confirmation.", ex.Message); }
 

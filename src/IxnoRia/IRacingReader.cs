@@ -41,7 +41,7 @@ namespace IxnoRia
         private MemoryMappedViewAccessor _accessor;
         private Thread _pollThread;
         private ManualResetEvent _stopRequested;
-        private System.Threading.EventWaitHandle _dataReady;
+        private EventWaitHandle _dataReady;
         /// <summary>
         /// Set after repeated stale event wakes; ResetOffsets leaves it alone, so this instance
         /// does not reopen the event afterwards.

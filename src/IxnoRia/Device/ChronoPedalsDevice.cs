@@ -324,12 +324,12 @@ namespace IxnoRia.Device
                     filterLevel <= 8)
                 {
                     long packed = report[offset + 6];
-                    packed |= unchecked((long)report[offset + 7]) << 8;
-                    packed |= unchecked((long)report[offset + 8]) << 16;
-                    packed |= unchecked((long)report[offset + 9]) << 24;
-                    packed |= unchecked((long)report[offset + 10]) << 32;
-                    packed |= unchecked((long)report[offset + 11]) << 40;
-                    packed |= unchecked((long)filterLevel) << 48;
+                    packed |= (long)report[offset + 7] << 8;
+                    packed |= (long)report[offset + 8] << 16;
+                    packed |= (long)report[offset + 9] << 24;
+                    packed |= (long)report[offset + 10] << 32;
+                    packed |= (long)report[offset + 11] << 40;
+                    packed |= (long)filterLevel << 48;
                     Interlocked.Exchange(ref _settingsPacked[pedal], packed);
                 }
             }
@@ -341,7 +341,7 @@ namespace IxnoRia.Device
             }
             Interlocked.Exchange(ref _status, report[StatusOffset]);
             long packedBrakeForce = ReadUInt16(report, BrakeForceOffset);
-            packedBrakeForce |= unchecked((long)ReadUInt16(report, BrakeForceOffset + 2)) << 16;
+            packedBrakeForce |= (long)ReadUInt16(report, BrakeForceOffset + 2) << 16;
             if ((report[StatusOffset] & StatusBrakeForceValid) != 0) packedBrakeForce |= 1L << 32;
             Interlocked.Exchange(ref _brakeForcePacked, packedBrakeForce);
             Interlocked.Exchange(ref _protocolMode, 1);

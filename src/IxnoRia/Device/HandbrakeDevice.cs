@@ -67,7 +67,7 @@ namespace IxnoRia.Device
         /// round(51/255*100) = round(20.0) = 20, the percent shown for the raw floor
         /// MinimumBrightness.
         /// </summary>
-        internal static readonly int MinimumBrightnessPercent = (int)Math.Round((51.0 / 255.0) * 100.0);
+        internal static readonly int MinimumBrightnessPercent = (int)Math.Round(((double)MinimumBrightness / MaximumBrightness) * 100.0);
         internal const int MinimumBrightness = 51;
         internal const int MaximumBrightness = 255;
         internal const int ModernMinimumBrightnessPercent = 5;
@@ -511,7 +511,7 @@ namespace IxnoRia.Device
                 byte rawBrightness = (byte)((packed >> 24) & 0xff);
                 // Raw 128 gives round(50.2) = 50%; the result is floored at 5%.
                 brightnessPercent = (byte)Math.Max(ModernMinimumBrightnessPercent,
-                    Math.Min(100, Math.Round(rawBrightness * 100.0 / 255.0)));
+                    Math.Min(100, Math.Round(rawBrightness * 100.0 / MaximumBrightness)));
                 enabled = ((packed >> 32) & ModernLedFlagEnabled) != 0;
                 return true;
             }
@@ -525,7 +525,7 @@ namespace IxnoRia.Device
                     return false;
                 }
                 enabled = (_settingsReport[StatusOffset] & StatusLedEnabled) != 0;
-                double raw = _settingsReport[LedBrightnessOffset] * 100.0 / 255.0;
+                double raw = _settingsReport[LedBrightnessOffset] * 100.0 / MaximumBrightness;
                 // Legacy percent is floored at 20; raw 26 gives 10%, which becomes 20.
                 brightnessPercent = (byte)Math.Max(
                     MinimumBrightnessPercent,
@@ -697,12 +697,12 @@ namespace IxnoRia.Device
             // Raw 16-bit value from bytes 1–2, normalized to full scale; for example, 16384
             // becomes 32769.
             ushort raw = ReadUInt16(report, 1);
-            ushort monitor = NormalizeAxis(raw);
-            Interlocked.Exchange(ref _axisValue, monitor);
+            ushort axisValue = NormalizeAxis(raw);
+            Interlocked.Exchange(ref _axisValue, axisValue);
             var handler = TelemetrySampleReceived;
             if (handler != null)
             {
-                try { handler(GetTelemetryTimestamp(), 0, monitor, 0); }
+                try { handler(GetTelemetryTimestamp(), 0, axisValue, 0); }
                 catch { }
             }
         }
@@ -719,14 +719,14 @@ namespace IxnoRia.Device
                 return;
             }
             // Bytes 3–4 already hold a full-scale value, so no normalization is applied.
-            ushort monitor = ReadUInt16(report, 3);
-            Interlocked.Exchange(ref _axisValue, monitor);
+            ushort axisValue = ReadUInt16(report, 3);
+            Interlocked.Exchange(ref _axisValue, axisValue);
             int axisOffset = ModernAxisBlockOffset + ModernAxisBlockSize * HandbrakeAxis;
             Interlocked.Exchange(ref _modernRawAxis, ReadUInt16(report, axisOffset));
             Interlocked.Exchange(ref _modernCurveInput,
-                ReadUInt16(report, axisOffset + ModernStatusOffset));
-            // Masking with 15 keeps the low four bits of the filter byte.
-            byte filter = (byte)(report[axisOffset + FilterOffset] & ModernAxisBlockSize);
+                ReadUInt16(report, axisOffset + 13));
+            // The mask keeps the low four bits of the filter byte.
+            byte filter = (byte)(report[axisOffset + 12] & 0x0F);
             // Settings are accepted only when start plus end is at most 95 and the filter is at
             // most 3; otherwise the previous packed value stays.
             if (report[axisOffset + 6] + report[axisOffset + 7] <= 95 && filter <= ModernMaximumFilterStage)
@@ -744,10 +744,10 @@ namespace IxnoRia.Device
             Interlocked.Exchange(ref _modernLedPacked, led);
             lock (_settingsLock)
             {
-                _firmwareVersion = report[9] + "." +
-                                   report[10] + "." +
-                                   report[11] + "." +
-                                   report[12].ToString("D2");
+                _firmwareVersion = report[ModernVersionOffset] + "." +
+                                   report[ModernVersionOffset + 1] + "." +
+                                   report[ModernVersionOffset + 2] + "." +
+                                   report[ModernVersionOffset + 3].ToString("D2");
             }
             Interlocked.Exchange(ref _modernGlobalStatus, report[ModernStatusOffset]);
             Interlocked.Exchange(ref _modernCapabilities, report[ModernCapabilitiesOffset]);
@@ -765,7 +765,7 @@ namespace IxnoRia.Device
             if (handler != null)
             {
                 // Newer reports use the raw Stopwatch tick, with no smoothing.
-                try { handler(Stopwatch.GetTimestamp(), 0, monitor, 0); }
+                try { handler(Stopwatch.GetTimestamp(), 0, axisValue, 0); }
                 catch { }
             }
         }

@@ -114,7 +114,7 @@ namespace IxnoRia.Device
                     throw new InvalidDataException("The selected M2 firmware image is too small.");
                 }
 
-                if (!image.ContainsKey(0xFFFE) || !image.ContainsKey(PasswordEnd))
+                if (!image.ContainsKey(0xFFFE) || !image.ContainsKey(0xFFFF))
                 {
                     throw new InvalidDataException("The M2 firmware image has no reset vector.");
                 }
@@ -124,9 +124,9 @@ namespace IxnoRia.Device
                 ReadApplicationEntry(image);
                 return true;
             }
-            catch (Exception error2)
+            catch (Exception ex)
             {
-                error = error2.Message;
+                error = ex.Message;
                 return false;
             }
         }
@@ -228,7 +228,7 @@ namespace IxnoRia.Device
 
                     if (progress != null)
                     {
-                        progress.Report(OpenTimeoutSeconds);
+                        progress.Report(20);
                     }
 
                     // The RAM BSL goes into device memory through fast writes, with no progress
@@ -353,12 +353,12 @@ namespace IxnoRia.Device
                     }
 
                     // Images carrying the migration marker are started directly.
-                    uint activeBsl = sourceUsesModernProtocol ? applicationEntry : LegacyMigrationExitAddress;
+                    uint startAddress = sourceUsesModernProtocol ? applicationEntry : LegacyMigrationExitAddress;
                     // A legacy source always reaches this point, because
                     // ValidateLegacyMigrationExit already rejected images without the marker. A
                     // legacy source jumps to 0x4400 and a modern one to the image's reset vector.
                     // No reply is read, and the using block closes the connection.
-                    await ramBslConnection.LoadProgramCounterAsync(activeBsl, cancellationToken).ConfigureAwait(false);
+                    await ramBslConnection.LoadProgramCounterAsync(startAddress, cancellationToken).ConfigureAwait(false);
                 }
 
                 if (progress != null)
@@ -530,7 +530,7 @@ namespace IxnoRia.Device
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     int length = Math.Min(BlockSize, run.Value.Length - offset);
-                    BslResult result = await bsl.WriteBlockFastAsync((uint)run.Key + (uint)offset,
+                    BslResult result = await bsl.WriteBlockFastAsync(run.Key + (uint)offset,
                         run.Value, offset, length, cancellationToken).ConfigureAwait(false);
                     if (!result.Succeeded)
                     {
@@ -683,14 +683,14 @@ namespace IxnoRia.Device
                 }
             }
 
-            return ParseTiTxt(lines, 0, PasswordEnd);
+            return ParseTiTxt(lines, 0, 0xFFFF);
         }
 
         private static uint ReadApplicationEntry(SortedDictionary<uint, byte> image)
         {
             byte low;
             byte high;
-            if (!image.TryGetValue(0xFFFE, out low) || !image.TryGetValue(PasswordEnd, out high))
+            if (!image.TryGetValue(0xFFFE, out low) || !image.TryGetValue(0xFFFF, out high))
             {
                 throw new InvalidDataException("The M2 firmware image has no reset vector.");
             }
@@ -698,7 +698,7 @@ namespace IxnoRia.Device
             // Little-endian from 0xFFFE and 0xFFFF: bytes 0x00 and 0x44 give 0x4400, the lowest
             // entry accepted.
             uint address = (uint)low + ((uint)high << 8);
-            if (address < ApplicationStart || address > PasswordEnd)
+            if (address < ApplicationStart || address > 0xFFFF)
             {
                 throw new InvalidDataException("The M2 firmware reset vector is outside application Flash.");
             }

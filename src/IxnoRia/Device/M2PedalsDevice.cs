@@ -162,7 +162,7 @@ namespace IxnoRia.Device
         /// </summary>
         public static M2PedalsDevice TryOpen(out string status)
         {
-            var connection = HidDeviceConnection.TryOpenFirst(VendorId, ProductId, ModernStatusOffset, AxisCount, out status);
+            var connection = HidDeviceConnection.TryOpenFirst(VendorId, ProductId, 13, 3, out status);
             if (connection == null)
                 return null;
 
@@ -288,17 +288,17 @@ namespace IxnoRia.Device
                 }
 
                 var offset = PedalBlockOffset(1);
-                var start = ReadUInt16(_settingsReport, offset);
-                var endValue = ReadUInt16(_settingsReport, offset + 2);
-                var force = ReadUInt16(_settingsReport, offset + 6);
+                var minValue = ReadUInt16(_settingsReport, offset);
+                var maxValue = ReadUInt16(_settingsReport, offset + 2);
+                var deadZoneEnd = ReadUInt16(_settingsReport, offset + 6);
                 // An empty or inverted range would divide by zero or give a negative span.
-                if (endValue <= start)
+                if (maxValue <= minValue)
                 {
                     currentDeciKg = 0;
                     fullOutputDeciKg = 0;
                     return false;
                 }
-                var output = (double)(force - start) / (endValue - start);
+                var output = (double)(deadZoneEnd - minValue) / (maxValue - minValue);
                 output = Math.Max(0.0, Math.Min(1.0, output));
                 fullKg = LegacyBrakeFullScaleKg * fullScale / 100.0 * output;
             }
@@ -362,9 +362,8 @@ namespace IxnoRia.Device
                 curve1 = CurveToPercent(_settingsReport[offset + 10]);
                 curve2 = CurveToPercent(_settingsReport[offset + 11]);
                 curve3 = CurveToPercent(_settingsReport[offset + 12]);
-                // Curve points are the bytes at block offsets 10 to 13; the constant here just
-                // equals 13.
-                curve4 = CurveToPercent(_settingsReport[offset + ModernStatusOffset]);
+                // Curve points are the bytes at block offsets 10 to 13.
+                curve4 = CurveToPercent(_settingsReport[offset + 13]);
                 // The filter level is capped at 8, the same limit StageFilter applies when
                 // writing.
                 filterLevel = unchecked((byte)Math.Min((byte)8, _settingsReport[offset + 9]));
@@ -436,8 +435,7 @@ namespace IxnoRia.Device
                 return SendModernGlobalCommand(ModernCommandResetAllPedals, 0);
             // In legacy mode the device is told to reset, and the settings are read back shortly
             // after so that the local copy matches.
-            var report = NewCommandReport(OpResetSettings);
-            WriteReport(report);
+            WriteReport(NewCommandReport(OpResetSettings));
             QueueSettingsRefresh();
             return true;
         }
@@ -501,7 +499,7 @@ namespace IxnoRia.Device
                     // match the legacy report ids.
                     if (length > SettingsReportLength && inputBuffer[ModernMarkerOffset] == ModernProtocolMarker)
                         ProcessModernReport(inputBuffer);
-                    else if (length >= ModernStatusOffset && inputBuffer[0] == ReportLive)
+                    else if (length >= 13 && inputBuffer[0] == ReportLive)
                         ProcessLiveReport(inputBuffer);
                     else if (length >= SettingsReportLength &&
                              inputBuffer[0] == ReportFromDevice &&
@@ -547,20 +545,20 @@ namespace IxnoRia.Device
                 return;
             }
 
-            var rawLever = ReadUInt16(report, 1);
-            var rawBrake = ReadUInt16(report, 3);
-            var rawClutch = ReadUInt16(report, 5);
-            Interlocked.Exchange(ref _axisValues[0], rawLever);
-            Interlocked.Exchange(ref _axisValues[1], rawBrake);
-            Interlocked.Exchange(ref _axisValues[2], rawClutch);
+            var throttle = ReadUInt16(report, 1);
+            var brake = ReadUInt16(report, 3);
+            var clutch = ReadUInt16(report, 5);
+            Interlocked.Exchange(ref _axisValues[0], throttle);
+            Interlocked.Exchange(ref _axisValues[1], brake);
+            Interlocked.Exchange(ref _axisValues[2], clutch);
 
             for (var pedal = 0; pedal < AxisCount; ++pedal)
             {
                 var offset = ModernAxisBlockOffset + pedal * ModernAxisBlockSize;
                 var calibratedRaw = ReadUInt16(report, offset);
-                var curveInput = ReadUInt16(report, offset + ModernStatusOffset);
-                // The mask value is 15, so only the low four bits count as the filter level.
-                var filterLevel = unchecked((byte)(report[offset + 12] & ModernAxisBlockSize));
+                var curveInput = ReadUInt16(report, offset + 13);
+                // Only the low four bits count as the filter level.
+                var filterLevel = unchecked((byte)(report[offset + 12] & 0x0F));
                 Interlocked.Exchange(ref _rawAxisValues[pedal], calibratedRaw);
                 Interlocked.Exchange(ref _curveInputs[pedal], curveInput);
 
@@ -573,19 +571,20 @@ namespace IxnoRia.Device
                     filterLevel <= 8)
                 {
                     long packed = report[offset + 6];
-                    packed |= unchecked((long)report[offset + 7]) << 8;
-                    packed |= unchecked((long)report[offset + 8]) << 16;
-                    packed |= unchecked((long)report[offset + 9]) << 24;
-                    packed |= unchecked((long)report[offset + 10]) << 32;
-                    packed |= unchecked((long)report[offset + 11]) << 40;
-                    packed |= unchecked((long)filterLevel) << 48;
+                    packed |= (long)report[offset + 7] << 8;
+                    packed |= (long)report[offset + 8] << 16;
+                    packed |= (long)report[offset + 9] << 24;
+                    packed |= (long)report[offset + 10] << 32;
+                    packed |= (long)report[offset + 11] << 40;
+                    packed |= (long)filterLevel << 48;
                     Interlocked.Exchange(ref _modernSettingsPacked[pedal], packed);
                 }
             }
 
             lock (_settingsLock)
             {
-                _firmwareVersion = report[9] + "." + report[10] + "." + report[11] + "." + report[12].ToString("D2");
+                _firmwareVersion = report[ModernVersionOffset] + "." + report[ModernVersionOffset + 1] + "." +
+                    report[ModernVersionOffset + 2] + "." + report[ModernVersionOffset + 3].ToString("D2");
             }
             Interlocked.Exchange(ref _modernGlobalStatus, report[ModernStatusOffset]);
             Interlocked.Exchange(ref _modernCapabilities, report[ModernCapabilitiesOffset]);
@@ -595,7 +594,7 @@ namespace IxnoRia.Device
             // force at 59–60.
             var fullForce = ReadUInt16(report, 61);
             long packedBrakeForce = currentForce;
-            packedBrakeForce |= unchecked((long)fullForce) << 16;
+            packedBrakeForce |= (long)fullForce << 16;
             if (forceValid) packedBrakeForce |= 1L << 32;
             Interlocked.Exchange(ref _modernBrakeForcePacked, packedBrakeForce);
             // Mode becomes 1 only after the values above are stored, and it overrides an earlier
@@ -610,7 +609,7 @@ namespace IxnoRia.Device
                 // catch-all in ReadLoop and stop reading.
                 try
                 {
-                    handler(Stopwatch.GetTimestamp(), rawLever, rawBrake, rawClutch);
+                    handler(Stopwatch.GetTimestamp(), throttle, brake, clutch);
                 }
                 catch
                 {
@@ -625,19 +624,19 @@ namespace IxnoRia.Device
         /// </summary>
         private void ProcessLiveReport(byte[] report)
         {
-            var clutch = NormalizeAxis(ReadUInt16(report, 1));
+            var throttle = NormalizeAxis(ReadUInt16(report, 1));
             var brake = NormalizeAxis(ReadUInt16(report, 3));
-            var lever = NormalizeAxis(ReadUInt16(report, 5));
-            var clutchCurve = NormalizeAxis(ReadUInt16(report, 7));
+            var clutch = NormalizeAxis(ReadUInt16(report, 5));
+            var throttleCurve = NormalizeAxis(ReadUInt16(report, 7));
             var brakeCurve = NormalizeAxis(ReadUInt16(report, 9));
-            var leverCurve = NormalizeAxis(ReadUInt16(report, 11));
+            var clutchCurve = NormalizeAxis(ReadUInt16(report, 11));
 
-            Interlocked.Exchange(ref _axisValues[0], clutch);
+            Interlocked.Exchange(ref _axisValues[0], throttle);
             Interlocked.Exchange(ref _axisValues[1], brake);
-            Interlocked.Exchange(ref _axisValues[2], lever);
-            Interlocked.Exchange(ref _curveInputs[0], clutchCurve);
+            Interlocked.Exchange(ref _axisValues[2], clutch);
+            Interlocked.Exchange(ref _curveInputs[0], throttleCurve);
             Interlocked.Exchange(ref _curveInputs[1], brakeCurve);
-            Interlocked.Exchange(ref _curveInputs[2], leverCurve);
+            Interlocked.Exchange(ref _curveInputs[2], clutchCurve);
 
             var handler = TelemetrySampleReceived;
             if (handler != null)
@@ -646,7 +645,7 @@ namespace IxnoRia.Device
                 {
                     // Legacy reports have no device timestamp, so a smoothed local clock takes its
                     // place.
-                    handler(GetLegacyTelemetryTimestamp(), clutch, brake, lever);
+                    handler(GetLegacyTelemetryTimestamp(), throttle, brake, clutch);
                 }
                 catch
                 {
@@ -697,12 +696,12 @@ namespace IxnoRia.Device
         }
 
         /// <summary>
-        /// Puts the axis in the top two bits and keeps the low six bits of the command, since the
-        /// mask value is 63. Axis 2 with command 3 gives 0x83.
+        /// Puts the axis in the top two bits and keeps the low six bits of the command. Axis 2 with
+        /// command 3 gives 0x83.
         /// </summary>
         private bool SendModernAxisCommand(int axisIndex, byte command, byte value)
         {
-            var opcode = (byte)((axisIndex << 6) | (command & ModernModelOffset));
+            var opcode = (byte)((axisIndex << 6) | (command & 0x3F));
             return SendModernGlobalCommand(opcode, value);
         }
 
