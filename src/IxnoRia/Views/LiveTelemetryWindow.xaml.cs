@@ -64,11 +64,11 @@ namespace IxnoRia.Views
                 return;
             }
             var timestamp = Stopwatch.GetTimestamp();
-            ushort m1, m2, m3, m4;
-            bool hasSample;
-            var connected = _source.TryGetLiveTelemetry(out m1, out m2, out m3, out m4, out hasSample);
-            Graph.UpdateFrame(connected, timestamp, m1, m2, m3, m4, _source.HasHandbrake, hasSample);
-            // The overlay follows only the connected flag; hasSample goes to the graph unchanged.
+            ushort throttle, brake, clutch, handbrake;
+            bool absActive;
+            var connected = _source.TryGetLiveTelemetry(out throttle, out brake, out clutch, out handbrake, out absActive);
+            Graph.UpdateFrame(connected, timestamp, throttle, brake, clutch, handbrake, _source.HasHandbrake, absActive);
+            // The overlay follows only the connected flag; absActive goes to the graph unchanged.
             DisconnectedText.Visibility = connected ? Visibility.Collapsed : Visibility.Visible;
         }
 

@@ -365,13 +365,13 @@ namespace IxnoRia.Views
             {
                 // Dispose may block on the driver; run it off the UI thread so a
                 // stuck driver cannot freeze the window during chattering disconnects.
-                GC.KeepAlive(Task.Run(() =>
+                _ = Task.Run(() =>
                 {
                     DisposeDevice(deadChrono);
                     DisposeDevice(deadM2);
                     DisposeDevice(deadHandbrake);
                     DisposeDevice(deadAbsLink);
-                }));
+                });
                 // The rail is redrawn at once; it does not wait for the background disposal to
                 // finish.
                 UpdateDeviceButtons();
@@ -680,7 +680,7 @@ namespace IxnoRia.Views
             }
 
             // A late success belongs to no slot: dispose it instead of leaking the handles.
-            GC.KeepAlive(attempt.ContinueWith(completed =>
+            _ = attempt.ContinueWith(completed =>
             {
                 // Faulted or cancelled late attempts hold no device, so only a completed one is
                 // disposed.
@@ -688,7 +688,7 @@ namespace IxnoRia.Views
                 {
                     DisposeDevice(completed.Result);
                 }
-            }, TaskScheduler.Default));
+            }, TaskScheduler.Default);
             return null;
         }
 
@@ -980,15 +980,15 @@ namespace IxnoRia.Views
             // Rows are 62 px apart and are filled top-down in the order M2, Chrono, Handbrake,
             // ABSLink, bootloader; with only Chrono and a bootloader present, Chrono sits at 50
             // and the bootloader at 112.
-            double[] columnTops = { 50d, 112d, 174d, 236d, 298d };
-            int nextColumn = 0;
-            if (showM2) Canvas.SetTop(M2DeviceButton, columnTops[nextColumn++]);
-            if (showChrono) Canvas.SetTop(ChronoDeviceButton, columnTops[nextColumn++]);
-            if (showHandbrake) Canvas.SetTop(HandbrakeDeviceButton, columnTops[nextColumn++]);
-            if (showAbsLink) Canvas.SetTop(AbsLinkDeviceButton, columnTops[nextColumn++]);
+            double[] rowTops = { 50d, 112d, 174d, 236d, 298d };
+            int nextRow = 0;
+            if (showM2) Canvas.SetTop(M2DeviceButton, rowTops[nextRow++]);
+            if (showChrono) Canvas.SetTop(ChronoDeviceButton, rowTops[nextRow++]);
+            if (showHandbrake) Canvas.SetTop(HandbrakeDeviceButton, rowTops[nextRow++]);
+            if (showAbsLink) Canvas.SetTop(AbsLinkDeviceButton, rowTops[nextRow++]);
             // The bootloader is always last, so it never advances the counter; five rows are
             // enough for five buttons.
-            if (_bootloaderWaiting) Canvas.SetTop(BootloaderDeviceButton, columnTops[nextColumn]);
+            if (_bootloaderWaiting) Canvas.SetTop(BootloaderDeviceButton, rowTops[nextRow]);
             DeviceButtons.Visibility = (showChrono || showM2 || showHandbrake || showAbsLink || _bootloaderWaiting)
                 ? Visibility.Visible
                 : Visibility.Collapsed;
@@ -1802,8 +1802,7 @@ namespace IxnoRia.Views
                 pedal.SetExpanded(pedal.CardKey == _expandedCard, animate);
             }
             HandbrakeCard.SetExpanded(_expandedCard == "HANDBRAKE", animate);
-            bool absExpanded = _expandedCard == "ABS";
-            AbsCard.SetExpanded(absExpanded, animate);
+            AbsCard.SetExpanded(_expandedCard == "ABS", animate);
         }
 
         private void SaveExpandedCard()
