@@ -17,6 +17,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using IxnoRia.Models;
+using IxnoRia.Ui;
 
 namespace IxnoRia.Controls;
 
@@ -114,8 +115,7 @@ internal partial class AbsCard : UserControl
     public void SetExpanded(bool expanded, bool animate = true)
     {
         UpdateFrameBorder();
-        // 294 is the expanded height and 80 the collapsed height given in the markup.
-        double targetHeight = expanded ? 294 : 80;
+        double targetHeight = expanded ? AbsCardLayout.ExpandedHeight : AbsCardLayout.CollapsedHeight;
         double targetOpacity = expanded ? 1 : 0;
         double targetAngle = expanded ? 180 : 0;
 
@@ -146,10 +146,10 @@ internal partial class AbsCard : UserControl
         ExpandButton.Visibility = collapsible ? Visibility.Visible : Visibility.Collapsed;
         // A card that cannot collapse has no expand button and shows a slightly larger lamp placed
         // higher, since it is always open.
-        AbsLamp.Width = collapsible ? 49 : 54;
-        AbsLamp.Height = collapsible ? 40 : 44;
-        Canvas.SetLeft(AbsLamp, collapsible ? 340.5 : 338);
-        Canvas.SetTop(AbsLamp, collapsible ? 67 : 42);
+        AbsLamp.Width = collapsible ? AbsCardLayout.LampWidth : AbsCardLayout.AbsLinkLampWidth;
+        AbsLamp.Height = collapsible ? AbsCardLayout.LampHeight : AbsCardLayout.AbsLinkLampHeight;
+        Canvas.SetLeft(AbsLamp, collapsible ? AbsCardLayout.LampLeft : AbsCardLayout.AbsLinkLampLeft);
+        Canvas.SetTop(AbsLamp, collapsible ? AbsCardLayout.LampTop : AbsCardLayout.AbsLinkLampTop);
     }
 
     /// <summary>
@@ -218,7 +218,7 @@ internal partial class AbsCard : UserControl
     private void ExpandClicked(object sender, RoutedEventArgs e)
     {
         if (!_isCollapsible) return;
-        var toggle = ToggleRequested;         if (toggle != null) toggle(this);
+        ToggleRequested?.Invoke(this);
     }
 
     private void CardFrameMouseEnter(object sender, MouseEventArgs e)
@@ -240,7 +240,7 @@ internal partial class AbsCard : UserControl
         // Clicks on buttons, sliders or spinners are left to those controls; the expand button is
         // a ButtonBase, so its clicks toggle only through ExpandClicked and never twice.
         if (IsInteractiveSource(source)) return;
-        var toggle = ToggleRequested;         if (toggle != null) toggle(this);
+        ToggleRequested?.Invoke(this);
         e.Handled = true;
     }
 
@@ -285,10 +285,9 @@ internal partial class AbsCard : UserControl
 
     private void UpdateVarianceMaximum()
     {
-        // The maximum is the smaller of frequency minus 10 and TestKeepAliveMilliseconds minus
-        // frequency, never below 0; at 30 that is min(20, 70) = 20, and at 5 both terms are
-        // negative, so 0.
-        VarianceSpinner.Maximum = Math.Max(0, Math.Min(FrequencySpinner.Value - 10, TestKeepAliveMilliseconds - FrequencySpinner.Value));
+        // The maximum is the smaller of frequency minus 10 and 100 minus frequency, never below
+        // 0; at 30 that is min(20, 70) = 20, and at 5 both terms are negative, so 0.
+        VarianceSpinner.Maximum = Math.Max(0, Math.Min(FrequencySpinner.Value - 10, 100 - FrequencySpinner.Value));
         if (VarianceSpinner.Value > VarianceSpinner.Maximum)
         {
             VarianceSpinner.Value = VarianceSpinner.Maximum;
@@ -321,15 +320,15 @@ internal partial class AbsCard : UserControl
         {
             // Commands go in this order and any false return ends the test at once; the finally
             // block still sends the closing command.
-            if (!CommandSender(34, (byte)FrequencySpinner.Value)) return;
-            if (!CommandSender(37, (byte)VarianceSpinner.Value)) return;
-            if (!CommandSender(35, (byte)IntensitySlider.Value)) return;
-            if (!CommandSender(33, 1)) return;
+            if (!CommandSender(AbsProtocol.Frequency, (byte)FrequencySpinner.Value)) return;
+            if (!CommandSender(AbsProtocol.Variance, (byte)VarianceSpinner.Value)) return;
+            if (!CommandSender(AbsProtocol.Intensity, (byte)IntensitySlider.Value)) return;
+            if (!CommandSender(AbsProtocol.Active, 1)) return;
 
             _manualTestOutputActive = true;
             UpdateOutputLamp();
             var watch = Stopwatch.StartNew();
-            // Command 33 with 1 is resent about every 100 ms; for example, with 950 ms elapsed the
+            // Active with 1 is resent about every 100 ms; for example, with 950 ms elapsed the
             // wait is min(100, 50) = 50 ms and the loop then ends.
             while (watch.ElapsedMilliseconds < TestDurationMilliseconds)
             {
@@ -338,14 +337,14 @@ internal partial class AbsCard : UserControl
                 // Checked again after the wait, so nothing is resent once the duration has passed.
                 if (watch.ElapsedMilliseconds >= TestDurationMilliseconds) break;
                 // CommandSender is read again because it may have been cleared during the await.
-                if (CommandSender == null || !CommandSender(33, 1)) return;
+                if (CommandSender == null || !CommandSender(AbsProtocol.Active, 1)) return;
             }
         }
         finally
         {
             // Runs on every exit path, including early returns, so the output and lamp state are
             // always reset.
-            if (CommandSender != null) CommandSender(33, 0);
+            if (CommandSender != null) CommandSender(AbsProtocol.Active, 0);
             _manualTestOutputActive = false;
             UpdateOutputLamp();
             _isTesting = false;
@@ -366,7 +365,7 @@ internal partial class AbsCard : UserControl
         // opacity.
         SettingsPanel.Opacity = enabled ? 1 : 0.45;
         // Raised on every call, not only when CanOutput changes.
-        var availability = OutputAvailabilityChanged;         if (availability != null) availability(CanOutput);
+        OutputAvailabilityChanged?.Invoke(CanOutput);
     }
 
     private void SetHardwareText(string textKey, string brushKey)

@@ -13,6 +13,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using IxnoRia.Device;
 
 namespace IxnoRia.Controls
 {
@@ -82,7 +83,7 @@ namespace IxnoRia.Controls
             BuildSwatches();
             // Matches the lower bound of the clamp in BrightnessChanged, so the card never sends a
             // brightness below 5.
-            BrightnessSlider.Minimum = 5;
+            BrightnessSlider.Minimum = HandbrakeDevice.ModernMinimumBrightnessPercent;
             BrightnessSlider.ValueChanged += BrightnessChanged;
             // Commits once the drag ends, after the brightness values already sent while dragging.
             BrightnessSlider.DragCompleted += (s, e) => Send(CommandCommitLed, 0);
@@ -274,7 +275,7 @@ namespace IxnoRia.Controls
         private void BrightnessChanged(object sender, EventArgs e)
         {
             // Clamped to 5..100, and the label uses the clamped value even during a load.
-            int value = Math.Max(5, Math.Min(100, BrightnessSlider.Value));
+            int value = Math.Max(HandbrakeDevice.ModernMinimumBrightnessPercent, Math.Min(100, BrightnessSlider.Value));
             BrightnessValue.Text = value + "%";
 
             if (_loadingSettings)

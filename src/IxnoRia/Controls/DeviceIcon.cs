@@ -145,9 +145,9 @@ namespace IxnoRia.Controls
                     }
                     // Frozen so the one cached geometry can be shared and drawn by every instance.
                     geom.Freeze();
-                    var data2 = new IconData { Geometry = geom, ViewBox = viewBox };
-                    Cache[kind] = data2;
-                    return data2;
+                    var icon = new IconData { Geometry = geom, ViewBox = viewBox };
+                    Cache[kind] = icon;
+                    return icon;
                 }
             }
             catch (Exception)

@@ -10,6 +10,7 @@
  * SetExpanded.
  */
 using IxnoRia.Device;
+using IxnoRia.Ui;
 using System;
 using System.Globalization;
 using System.Windows;
@@ -128,7 +129,6 @@ namespace IxnoRia.Controls
         private void BuildSwatches()
         {
             double columnWidth = 24;
-            double outlineThickness = 1;
 
             for (int i = 0; i < Palette.Length; i++)
             {
@@ -136,18 +136,18 @@ namespace IxnoRia.Controls
 
                 var outline = new Border
                 {
-                    Width = 22,
-                    Height = 22,
-                    CornerRadius = new CornerRadius(4),
-                    BorderThickness = new Thickness(outlineThickness),
+                    Width = HandbrakeCardLayout.SwatchOutlineSize,
+                    Height = HandbrakeCardLayout.SwatchOutlineSize,
+                    CornerRadius = new CornerRadius(HandbrakeCardLayout.SwatchOutlineCornerRadius),
+                    BorderThickness = new Thickness(HandbrakeCardLayout.SwatchSelectedThickness),
                     BorderBrush = Brushes.Transparent,
                     IsHitTestVisible = false
                 };
                 // The 22 px outline is shifted by its 1 px border so its inner area lines up with
                 // the swatch. For i = 3, the swatch is at 72 and the outline at 71, which leaves
                 // the border ring around 72..92.
-                Canvas.SetLeft(outline, left - outlineThickness);
-                Canvas.SetTop(outline, -outlineThickness);
+                Canvas.SetLeft(outline, left - HandbrakeCardLayout.SwatchSelectedThickness);
+                Canvas.SetTop(outline, -HandbrakeCardLayout.SwatchSelectedThickness);
                 // The outline is added before its swatch, so it draws underneath, and it ignores
                 // hit tests so clicks reach the swatch.
                 SwatchRow.Children.Add(outline);
@@ -159,10 +159,10 @@ namespace IxnoRia.Controls
 
                 var swatch = new Border
                 {
-                    Width = 20,
-                    Height = 20,
+                    Width = HandbrakeCardLayout.SwatchSize,
+                    Height = HandbrakeCardLayout.SwatchSize,
                     Background = brush,
-                    CornerRadius = new CornerRadius(3),
+                    CornerRadius = new CornerRadius(HandbrakeCardLayout.SwatchCornerRadius),
                     Cursor = Cursors.Hand,
                     Tag = i
                 };
@@ -182,7 +182,7 @@ namespace IxnoRia.Controls
 
             // 130 matches the collapsed height set in the markup; the extra 164 px uncovers
             // ExpandedContent, which begins at top 130.
-            double target = expanded ? 294 : 130;
+            double target = expanded ? HandbrakeCardLayout.ExpandedHeight : HandbrakeCardLayout.CollapsedHeight;
             double opacity = expanded ? 1 : 0;
             double rotation = expanded ? 180 : 0;
 

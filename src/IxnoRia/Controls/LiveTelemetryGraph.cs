@@ -13,6 +13,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using IxnoRia.Ui;
 
 namespace IxnoRia.Controls
 {
@@ -32,7 +33,7 @@ namespace IxnoRia.Controls
         /// The value is clamped to 1 so the bucket division can never divide by zero.
         /// </summary>
         private static readonly long TicksPerColumn =
-            Math.Max(1, (long)(Stopwatch.Frequency / 30.0));
+            Math.Max(1, (long)(Stopwatch.Frequency / TelemetryGraphLayout.PixelsPerSecond));
         /// <summary>
         /// Guards both rings, their indices, _lastValueChangeTicks and the ABS dedupe state against
         /// producer calls. The live-value and rendered-state fields are not guarded by it.
@@ -376,13 +377,14 @@ namespace IxnoRia.Controls
         {
             base.OnRender(drawingContext);
             // Below this size nothing is drawn, and the rendered-state record is left as it was.
-            if (ActualWidth < 80 || ActualHeight < 60)
+            if (ActualWidth < TelemetryGraphLayout.MinimumRenderWidth || ActualHeight < TelemetryGraphLayout.MinimumRenderHeight)
                 return;
 
             EnsureResources();
             Rect plot = GetPlotRectangle();
 
-            drawingContext.DrawRoundedRectangle(_plotBackgroundBrush, null, plot, 3, 3);
+            drawingContext.DrawRoundedRectangle(_plotBackgroundBrush, null, plot,
+                TelemetryGraphLayout.PlotCornerRadius, TelemetryGraphLayout.PlotCornerRadius);
             DpiScale dpi = VisualTreeHelper.GetDpi(this);
             for (int row = 1; row < 4; row++)
             {
@@ -417,19 +419,20 @@ namespace IxnoRia.Controls
                     DrawTrace(drawingContext, plot, 3, _handbrakePen);
             }
             drawingContext.Pop();
-            drawingContext.DrawRoundedRectangle(null, _framePen, plot, 3, 3);
+            drawingContext.DrawRoundedRectangle(null, _framePen, plot,
+                TelemetryGraphLayout.PlotCornerRadius, TelemetryGraphLayout.PlotCornerRadius);
             // With the handbrake meter shown, the other three meters move 10 px left and the
             // handbrake takes the rightmost slot. This matches the extra rail width in
             // GetPlotRectangle.
-            double handbrakeMeterOffset = _showHandbrake ? 10 : 0;
-            DrawMeter(drawingContext, ActualWidth - 27.5 - handbrakeMeterOffset,
+            double handbrakeMeterOffset = _showHandbrake ? TelemetryGraphLayout.MeterStep : 0;
+            DrawMeter(drawingContext, ActualWidth - TelemetryGraphLayout.ClutchMeterRightOffset - handbrakeMeterOffset,
                 plot, _clutch, _clutchBrush, _meterTrackBrush);
-            DrawMeter(drawingContext, ActualWidth - 17.5 - handbrakeMeterOffset,
+            DrawMeter(drawingContext, ActualWidth - TelemetryGraphLayout.BrakeMeterRightOffset - handbrakeMeterOffset,
                 plot, _brake, _brakeBrush, _meterTrackBrush);
-            DrawMeter(drawingContext, ActualWidth - 7.5 - handbrakeMeterOffset,
+            DrawMeter(drawingContext, ActualWidth - TelemetryGraphLayout.ThrottleMeterRightOffset - handbrakeMeterOffset,
                 plot, _throttle, _throttleBrush, _meterTrackBrush);
             if (_showHandbrake)
-                DrawMeter(drawingContext, ActualWidth - 7.5, plot, _handbrake,
+                DrawMeter(drawingContext, ActualWidth - TelemetryGraphLayout.HandbrakeMeterRightOffset, plot, _handbrake,
                     _handbrakeBrush, _meterTrackBrush);
 
             // Records what was painted for WouldRepeatRenderedFrame.
@@ -479,7 +482,7 @@ namespace IxnoRia.Controls
 
         private static Pen TracePen(Brush brush)
         {
-            return new Pen(brush, 2) { LineJoin = PenLineJoin.Round };
+            return new Pen(brush, TelemetryGraphLayout.TraceThickness) { LineJoin = PenLineJoin.Round };
         }
 
         private static Pen FrozenPen(Pen pen)
@@ -508,12 +511,12 @@ namespace IxnoRia.Controls
         {
             // The plot starts at 5.5 so the 1 px frame lands on pixel centres. The right rail is
             // 41 px, or 51 px with the handbrake, and holds the meters 5.5 px past the plot edge.
-            double rightRailWidth = 24.0 + 17.0;
+            double rightRailWidth = TelemetryGraphLayout.PlotRightReserve;
             if (_showHandbrake)
-                rightRailWidth += 10.0;
-            return new Rect(5.5, 5.5,
+                rightRailWidth += TelemetryGraphLayout.MeterStep;
+            return new Rect(TelemetryGraphLayout.PlotLeft, TelemetryGraphLayout.PlotTop,
                 Math.Max(30, ActualWidth - rightRailWidth),
-                Math.Max(30, ActualHeight - 11));
+                Math.Max(30, ActualHeight - TelemetryGraphLayout.PlotVerticalReserve));
         }
 
         /// <summary>
@@ -549,7 +552,7 @@ namespace IxnoRia.Controls
         private long EarliestVisibleTicks(Rect plot)
         {
             // Plot width in pixels divided by 30 gives the visible span in seconds.
-            return _renderTicks - SecondsToTicks(plot.Width / 30.0);
+            return _renderTicks - SecondsToTicks(plot.Width / TelemetryGraphLayout.PixelsPerSecond);
         }
 
         /// <summary>
@@ -615,7 +618,9 @@ namespace IxnoRia.Controls
         {
             // 49×40 lamp placed 12 px from the left and 11 px above the bottom, clamped to 0 at
             // the top.
-            Rect lamp = new Rect(12, Math.Max(0, ActualHeight - 40 - 11), 49, 40);
+            Rect lamp = new Rect(TelemetryGraphLayout.LampLeft,
+                Math.Max(0, ActualHeight - TelemetryGraphLayout.LampHeight - TelemetryGraphLayout.LampBottom),
+                TelemetryGraphLayout.LampWidth, TelemetryGraphLayout.LampHeight);
             drawingContext.DrawImage(GetLampBitmap(_absActive
                 ? AbsLampImages.On : AbsLampImages.Off), lamp);
         }
@@ -638,8 +643,8 @@ namespace IxnoRia.Controls
             if (_lampBitmaps.TryGetValue(source, out bitmap))
                 return bitmap;
 
-            double logicalWidth = 49;
-            double logicalHeight = 40;
+            double logicalWidth = TelemetryGraphLayout.LampWidth;
+            double logicalHeight = TelemetryGraphLayout.LampHeight;
             RenderTargetBitmap render = new RenderTargetBitmap(
                 Math.Max(1, (int)Math.Ceiling(logicalWidth * dpi.DpiScaleX)),
                 Math.Max(1, (int)Math.Ceiling(logicalHeight * dpi.DpiScaleY)),
@@ -738,27 +743,30 @@ namespace IxnoRia.Controls
         private void DrawMeter(DrawingContext drawingContext, double centerX, Rect plot,
             ushort value, Brush fill, Brush track)
         {
-            double top = plot.Top + 24;
-            double bottom = plot.Bottom - 1;
-            double radius = 2.0;
-            double strokeRadius = 1.5;
-            double yMin = top + strokeRadius + radius;
-            double yMax = bottom - strokeRadius - radius;
+            double top = plot.Top + TelemetryGraphLayout.MeterTopOffset;
+            double bottom = plot.Bottom - TelemetryGraphLayout.MeterBottomOffset;
+            double indicatorHalfHeight = 1.5;
+            double yMin = top + indicatorHalfHeight + TelemetryGraphLayout.MeterIndicatorGap;
+            double yMax = bottom - indicatorHalfHeight - TelemetryGraphLayout.MeterIndicatorGap;
             double range = Math.Max(1, yMax - yMin);
             drawingContext.DrawRoundedRectangle(track, null,
-                new Rect(centerX - 2.5, yMin, 5, range), 1, 1);
+                new Rect(centerX - 2.5, yMin, TelemetryGraphLayout.MeterBarWidth, range),
+                TelemetryGraphLayout.MeterCornerRadius, TelemetryGraphLayout.MeterCornerRadius);
 
             double fillHeight = range * value / 65535.0;
             if (fillHeight > 0)
                 drawingContext.DrawRoundedRectangle(fill, null,
-                    new Rect(centerX - 2.5, yMax - fillHeight, 5, fillHeight), 1, 1);
+                    new Rect(centerX - 2.5, yMax - fillHeight, TelemetryGraphLayout.MeterBarWidth, fillHeight),
+                    TelemetryGraphLayout.MeterCornerRadius, TelemetryGraphLayout.MeterCornerRadius);
 
-            Rect bottomMark = new Rect(centerX - 2.5, bottom - 1.5, 5, 3);
-            Rect topMark = new Rect(centerX - 2.5, top - 1.5, 5, 3);
-            drawingContext.DrawRoundedRectangle(value >= 66 ? fill : track, null,
-                bottomMark, 1, 1);
+            Rect bottomMark = new Rect(centerX - 2.5, bottom - 1.5,
+                TelemetryGraphLayout.MeterIndicatorWidth, TelemetryGraphLayout.MeterIndicatorHeight);
+            Rect topMark = new Rect(centerX - 2.5, top - 1.5,
+                TelemetryGraphLayout.MeterIndicatorWidth, TelemetryGraphLayout.MeterIndicatorHeight);
+            drawingContext.DrawRoundedRectangle(value >= TelemetryGraphLayout.ActiveThreshold ? fill : track, null,
+                bottomMark, TelemetryGraphLayout.MeterCornerRadius, TelemetryGraphLayout.MeterCornerRadius);
             drawingContext.DrawRoundedRectangle(IsDisplayedAsFullPress(value) ? fill : track,
-                null, topMark, 1, 1);
+                null, topMark, TelemetryGraphLayout.MeterCornerRadius, TelemetryGraphLayout.MeterCornerRadius);
         }
 
         /// <summary>
@@ -773,7 +781,7 @@ namespace IxnoRia.Controls
         private double TimeToX(Rect plot, long ticks)
         {
             // Each second before the frame time moves the point 30 px left of the right edge.
-            return plot.Right - (TicksToSeconds(_renderTicks - ticks) * 30.0);
+            return plot.Right - (TicksToSeconds(_renderTicks - ticks) * TelemetryGraphLayout.PixelsPerSecond);
         }
 
         /// <summary>

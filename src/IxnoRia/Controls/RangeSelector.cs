@@ -11,6 +11,7 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
+using IxnoRia.Ui;
 
 namespace IxnoRia.Controls;
 
@@ -84,16 +85,19 @@ internal sealed class RangeSelector : FrameworkElement
         base.OnRender(dc);
         // Centres the 5-unit track in the height; at the default height of 17 this gives round(6)
         // = 6.
-        var lineY = Math.Round((ActualHeight - 5) / 2);
+        var lineY = Math.Round((ActualHeight - RangeSelectorLayout.TrackHeight) / 2);
         var background = Resource("TrackBrush", Brushes.Gainsboro);
         var accent = Resource("AccentBrush", Brushes.DodgerBlue);
         var lowerX = ValueToX(LowerValue);
         var upperX = ValueToX(UpperValue);
 
-        dc.DrawRectangle(background, null, new Rect(0, lineY, ActualWidth, 5));
-        dc.DrawRectangle(accent, null, new Rect(lowerX, lineY, Math.Max(0, upperX - lowerX), 5));
-        dc.DrawRoundedRectangle(accent, null, GetHandleBounds(1), 2, 2);
-        dc.DrawRoundedRectangle(accent, null, GetHandleBounds(2), 2, 2);
+        dc.DrawRectangle(background, null, new Rect(0, lineY, ActualWidth, RangeSelectorLayout.TrackHeight));
+        dc.DrawRectangle(accent, null,
+            new Rect(lowerX, lineY, Math.Max(0, upperX - lowerX), RangeSelectorLayout.TrackHeight));
+        dc.DrawRoundedRectangle(accent, null, GetHandleBounds(1),
+            RangeSelectorLayout.HandleCornerRadius, RangeSelectorLayout.HandleCornerRadius);
+        dc.DrawRoundedRectangle(accent, null, GetHandleBounds(2),
+            RangeSelectorLayout.HandleCornerRadius, RangeSelectorLayout.HandleCornerRadius);
     }
 
     protected override void OnMouseDown(MouseButtonEventArgs e)
@@ -224,10 +228,10 @@ internal sealed class RangeSelector : FrameworkElement
     private Rect GetHandleBounds(int handle)
     {
         var center = handle == 1 ? ValueToX(LowerValue) : ValueToX(UpperValue);
-        var rawLeft = handle == 1 ? center : center - 8;
+        var rawLeft = handle == 1 ? center : center - RangeSelectorLayout.HandleWidth;
         var left = SnapX(rawLeft);
-        var right = SnapX(rawLeft + 8);
-        return new Rect(left, 0, Math.Max(0, right - left), 17);
+        var right = SnapX(rawLeft + RangeSelectorLayout.HandleWidth);
+        return new Rect(left, 0, Math.Max(0, right - left), RangeSelectorLayout.HandleHeight);
     }
 
     private double ValueToX(int value) => SnapX(ActualWidth * value / 100.0);

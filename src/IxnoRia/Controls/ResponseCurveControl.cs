@@ -10,6 +10,7 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
+using IxnoRia.Ui;
 
 namespace IxnoRia.Controls;
 
@@ -48,8 +49,8 @@ internal sealed class ResponseCurveControl : FrameworkElement
 
     public ResponseCurveControl()
     {
-        Width = 230;
-        Height = 130;
+        Width = ResponseCurveLayout.DefaultWidth;
+        Height = ResponseCurveLayout.DefaultHeight;
         // Clipping is off so the dots of radius 4.5 drawn at the corners can extend past the
         // bounds.
         ClipToBounds = false;
@@ -116,8 +117,11 @@ internal sealed class ResponseCurveControl : FrameworkElement
         {
             dc.DrawRectangle(cardBackground, null, outer);
 
-            var verticalPen = new Pen(verticalGridBrush, 1) { DashStyle = new DashStyle(new[] { 3.0, 3.0 }, 0) };
-            var horizontalPen = new Pen(horizontalGridBrush, 1);
+            var verticalPen = new Pen(verticalGridBrush, ResponseCurveLayout.GridThickness)
+            {
+                DashStyle = new DashStyle(new[] { ResponseCurveLayout.DashLength, ResponseCurveLayout.DashGap }, 0)
+            };
+            var horizontalPen = new Pen(horizontalGridBrush, ResponseCurveLayout.GridThickness);
             // Four dashed vertical lines at fifths of the width line up with inputs 20 to 80, and
             // three solid horizontal lines mark quarters of the output.
             for (var i = 1; i < 5; i++)
@@ -149,23 +153,25 @@ internal sealed class ResponseCurveControl : FrameworkElement
             }
             curve.Freeze();
 
-            var curvePen = new Pen(accentBrush, 1.35)
+            var curvePen = new Pen(accentBrush, ResponseCurveLayout.CurveThickness)
             {
                 StartLineCap = PenLineCap.Round,
                 EndLineCap = PenLineCap.Round,
                 LineJoin = PenLineJoin.Round
             };
             foreground.DrawGeometry(null, curvePen, curve);
-            foreground.DrawEllipse(frameBrush, null, new Point(0.5, drawingHeight + 0.5), 4.5, 4.5);
-            foreground.DrawEllipse(frameBrush, null, new Point(drawingWidth + 0.5, 0.5), 4.5, 4.5);
+            foreground.DrawEllipse(frameBrush, null, new Point(0.5, drawingHeight + 0.5),
+                ResponseCurveLayout.PointRadius, ResponseCurveLayout.PointRadius);
+            foreground.DrawEllipse(frameBrush, null, new Point(drawingWidth + 0.5, 0.5),
+                ResponseCurveLayout.PointRadius, ResponseCurveLayout.PointRadius);
             for (var i = 0; i < 4; i++)
             {
                 // Dots sit on the curve at their inputs, which are the same positions HitTestPoint
                 // tests.
                 var point = PointAt((i + 1) * 20, drawingWidth, drawingHeight);
-                foreground.DrawEllipse(accentBrush, null, point, 4.5, 4.5);
+                foreground.DrawEllipse(accentBrush, null, point, ResponseCurveLayout.PointRadius, ResponseCurveLayout.PointRadius);
             }
-            foreground.DrawRectangle(null, new Pen(frameBrush, 1), outer);
+            foreground.DrawRectangle(null, new Pen(frameBrush, ResponseCurveLayout.FrameThickness), outer);
         }
     }
 
@@ -245,8 +251,7 @@ internal sealed class ResponseCurveControl : FrameworkElement
         for (var i = 0; i < 4; i++)
         {
             var point = PointAt((i + 1) * 20, width, height);
-            // A squared distance of 36 means a radius of 6 units around each dot.
-            if ((position - point).LengthSquared <= 36) return i;
+            if ((position - point).LengthSquared <= ResponseCurveLayout.HitRadius * ResponseCurveLayout.HitRadius) return i;
         }
         return -1;
     }

@@ -9,6 +9,7 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
+using IxnoRia.Ui;
 
 namespace IxnoRia.Controls;
 
@@ -59,7 +60,7 @@ internal sealed class SingleSlider : FrameworkElement
 
     public SingleSlider()
     {
-        Height = 17;
+        Height = SingleSliderLayout.DefaultHeight;
         Cursor = Cursors.Arrow;
     }
 
@@ -69,9 +70,9 @@ internal sealed class SingleSlider : FrameworkElement
         var dpi = VisualTreeHelper.GetDpi(this);
         // The 5-unit track is centred, with its top and bottom snapped separately; the Math.Max
         // below keeps it at least one device pixel tall.
-        var rawTop = (ActualHeight - 5) / 2;
+        var rawTop = (ActualHeight - SingleSliderLayout.TrackHeight) / 2;
         var lineTop = SnapToPixel(rawTop, dpi.DpiScaleY);
-        var lineBottom = SnapToPixel(rawTop + 5, dpi.DpiScaleY);
+        var lineBottom = SnapToPixel(rawTop + SingleSliderLayout.TrackHeight, dpi.DpiScaleY);
         var handle = GetHandleRect(dpi);
         var centerX = handle.Left + handle.Width / 2;
         var background = TryFindResource("TrackBrush") as Brush ?? Brushes.Gainsboro;
@@ -82,7 +83,7 @@ internal sealed class SingleSlider : FrameworkElement
         // The accent fill runs from the left edge to the centre of the handle.
         dc.DrawRectangle(accent, null,
             new Rect(0, lineTop, Math.Max(0, centerX), Math.Max(1.0 / dpi.DpiScaleY, lineBottom - lineTop)));
-        dc.DrawRoundedRectangle(accent, null, handle, 2, 2);
+        dc.DrawRoundedRectangle(accent, null, handle, SingleSliderLayout.HandleCornerRadius, SingleSliderLayout.HandleCornerRadius);
     }
 
     protected override void OnMouseDown(MouseButtonEventArgs e)
@@ -149,8 +150,8 @@ internal sealed class SingleSlider : FrameworkElement
     /// </summary>
     private double ValueToX(int value)
     {
-        var trackWidth = Math.Max(0, ActualWidth - 8);
-        return 4 + trackWidth * (value - Minimum) / Math.Max(1, (double)(Maximum - Minimum));
+        var trackWidth = Math.Max(0, ActualWidth - SingleSliderLayout.HandleWidth);
+        return 4 + trackWidth * (value - Minimum) / Math.Max(1, Maximum - Minimum);
     }
 
     /// <summary>
