@@ -161,7 +161,7 @@ namespace Jalvotor
         {
             // Stops the timer while MyModel is replaced, so no tick updates a model that is being
             // swapped out.
-            timer.Change(-1, -1);
+            timer.Change(Timeout.Infinite, Timeout.Infinite);
             MyModel = new OxyPlot.PlotModel
             {
                 PlotAreaBorderColor = OxyPlot.OxyColor.FromRgb(180, 180, 180),

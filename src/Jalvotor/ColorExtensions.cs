@@ -16,12 +16,12 @@ namespace Jalvotor
 
             // Hue is an angle, so its difference is taken the short way round: 355 and 5 are 10
             // apart.
-            double r = Math.Abs(s.GetHue() - t.GetHue());
-            r = Math.Min(r, 360 - r);
-            double g = s.GetSaturation() - t.GetSaturation();
-            double b = s.GetBrightness() - t.GetBrightness();
+            double hue = Math.Abs(s.GetHue() - t.GetHue());
+            hue = Math.Min(hue, 360 - hue);
+            double saturation = s.GetSaturation() - t.GetSaturation();
+            double brightness = s.GetBrightness() - t.GetBrightness();
 
-            return r * r + g * g + b * b;
+            return hue * hue + saturation * saturation + brightness * brightness;
         }
 
         public static System.Drawing.Color ToDrawingColour(this Color source)

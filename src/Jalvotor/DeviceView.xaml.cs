@@ -283,7 +283,7 @@ namespace Jalvotor
             // number is taken, including zero or a negative one.
             if (e.Key == Key.Return)
             {
-                if (double.TryParse(KgKoeffBox.Text.ToString(), out double uservalue))
+                if (double.TryParse(KgKoeffBox.Text, out double uservalue))
                 {
                     LoadKgKoeff = uservalue;
                     KgKoeffChanged?.Invoke(this, e);
@@ -315,7 +315,7 @@ namespace Jalvotor
         private void Linearity_IsEnabledChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             // The Reset button follows the chart's enabled state.
-            ResetButton.IsEnabled = linearity.IsEnabled ? true : false;
+            ResetButton.IsEnabled = linearity.IsEnabled;
         }
 
         #region **** OUTER INTERFACE ****

@@ -254,12 +254,12 @@
         {
             if (hidReport != null)
             {
-                var obj = hidReport.Data;
+                var data = hidReport.Data;
                 // Forces the buffer to 65 bytes, zero-padding a short report or cutting a long
                 // one, so the converter always sees a fixed-size input.
-                Array.Resize(ref obj, 65);
+                Array.Resize(ref data, 65);
                 protocolData.Report_Id = hidReport.ReportId;
-                protocolData = ProtocolConverter.GetData(obj) as ProtocolData;
+                protocolData = ProtocolConverter.GetData(data) as ProtocolData;
 
                 Version = protocolData.Version;
 

@@ -246,11 +246,11 @@
         {
             if (hidReport != null)
             {
-                var obj = hidReport.Data;
+                var data = hidReport.Data;
                 // Pads or truncates the buffer to 65 bytes before conversion.
-                Array.Resize(ref obj, 65);
+                Array.Resize(ref data, 65);
                 protocolData.Report_Id = hidReport.ReportId;
-                protocolData = ProtocolConverter.GetData(obj) as ProtocolData;
+                protocolData = ProtocolConverter.GetData(data) as ProtocolData;
 
                 Version = protocolData.Version;
 

@@ -179,7 +179,7 @@ namespace Jalvotor
         {
             // Stops the timer so the callback cannot touch the chart while it is replaced and its
             // series rebuilt.
-            timer.Change(-1, -1);
+            timer.Change(Timeout.Infinite, Timeout.Infinite);
             // Remove the existing Series
             data.chart = new PlotModel()
             {

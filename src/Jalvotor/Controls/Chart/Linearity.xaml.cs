@@ -614,13 +614,11 @@ namespace Jalvotor.Controls.Chart
                 return;
             }
 
-            var brush = new SolidColorBrush(DarkBackgroundColor);
-
             var bg = new Rectangle
             {
                 Width = r.Width,
                 Height = r.Height,
-                Fill = brush,
+                Fill = new SolidColorBrush(DarkBackgroundColor),
                 Stroke = null,
                 IsHitTestVisible = false
             };
@@ -646,7 +644,7 @@ namespace Jalvotor.Controls.Chart
                 double yPx = Math.Round(r.Top + y01 * r.Height) + 0.5;
 
                 // Full interior width
-                AddLine(r.Left, yPx, r.Right, yPx, NeutralGrayColor, 0.2, false);
+                AddLine(r.Left, yPx, r.Right, yPx, NeutralGrayColor, GridOpacity, false);
             }
         }
 
@@ -665,7 +663,7 @@ namespace Jalvotor.Controls.Chart
                 // Snap x to half-pixel for crisp dashed vertical line
                 x = Math.Round(x) + 0.5;
 
-                AddLine(x, r.Top, x, r.Bottom, NeutralGrayColor, 0.50, true);
+                AddLine(x, r.Top, x, r.Bottom, NeutralGrayColor, GuideOpacity, true);
             }
         }
 
@@ -674,15 +672,11 @@ namespace Jalvotor.Controls.Chart
         /// </summary>
         private void DrawFrame(Rect r)
         {
-            var c = NeutralGrayColor;
-
-            var brush = new SolidColorBrush(c);
-
             var rect = new Rectangle
             {
                 Width = r.Width,
                 Height = r.Height,
-                Stroke = brush,
+                Stroke = new SolidColorBrush(NeutralGrayColor),
                 StrokeThickness = 1.0,
                 Fill = Brushes.Transparent,
                 Opacity = 1.0,
@@ -740,11 +734,9 @@ namespace Jalvotor.Controls.Chart
         /// </summary>
         private void DrawCurve(Rect r)
         {
-            var brush = _curveStroke;
-
             var path = new Path
             {
-                Stroke = brush,
+                Stroke = _curveStroke,
                 StrokeThickness = CurveStrokeThickness,
                 Data = BuildSmoothCurveGeometry(r),
                 StrokeLineJoin = PenLineJoin.Round,
@@ -1143,7 +1135,7 @@ namespace Jalvotor.Controls.Chart
         {
             // Worked: 32767 maps to 1.0 and 16384 to about 0.50002. The clamp covers raw values
             // that bypassed ClampRaw through SetValue.
-            return Clamp01(raw / 32767.0);
+            return Clamp01((double)raw / PedalMaxValue);
         }
 
         /// <summary>Clamps a point to the bounds of a rectangle.</summary>
@@ -1244,10 +1236,8 @@ namespace Jalvotor.Controls.Chart
             // disabled.
             IsHitTestVisible = enabled;
 
-            Brush strokeBrush = enabled ? active : inactive;
-
             // Applies to: curve stroke, edit point stroke/fill
-            _curveStroke = strokeBrush;
+            _curveStroke = enabled ? active : inactive;
 
             // Needed because _curveStroke is only read while drawing.
             Redraw();
